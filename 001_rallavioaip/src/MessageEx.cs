@@ -1,0 +1,106 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.IO;
+using System.Reflection;
+using rallavio.utils;
+
+namespace rallavio.aip
+{
+  public static class MessageEx
+  {
+    public static byte[] toBytes(this Message msg_)
+    {
+      using (MemoryStream str = new MemoryStream())
+      using (BinaryWriter bwr = new BinaryWriter(str))
+      {
+        bwr.Write(msg_.GetType().AssemblyQualifiedName);
+
+        ulong flags = (msg_.Trace == null ? 0u : 1u) |
+                      (msg_.Target == null ? 0u : 2u) |
+                      (msg_.ReplyToID == null ? 0u : 4u);
+        stream.writePacked(str, flags);
+
+        // Data format:
+        // AssemblyQualifiedName      // message type name.
+        // flags                      // uint64
+        // ID.GUID                    // Message id.
+        // Trace.Count                // Message trace length. Optional.
+        // Trace[]                    // Trace. Optional.
+        // Target.GUID                // Destination node id. Optional.
+        // ReplyToID.GUID             // Id of the datagram, the request of which this message is response to. Optional.
+        // Message data size          // uint64.
+        // Data[]                     // Data. Custom serialization.
+
+
+        bwr.Write(msg_.ID.GUID.ToByteArray());
+
+        if (msg_.Trace != null)
+        {
+          stream.writePacked(str, (UInt64)msg_.Trace.Count);
+          foreach (byte[] buf in msg_.Trace.Select(i => i.GUID.ToByteArray()))
+            bwr.Write(buf);
+        }
+
+        if (msg_.Target != null) 
+          bwr.Write(msg_.Target.GUID.ToByteArray());
+
+        if (msg_.ReplyToID != null) 
+          bwr.Write(msg_.ReplyToID.GUID.ToByteArray());
+
+        byte[] data = msg_.Data;
+        stream.writePacked(str, (UInt64)(data == null ? 0 : data.Length));
+        if (data != null) bwr.Write(data);
+
+        return str.ToArray();
+      }
+    }
+
+    public static Message toMessage(this byte[] buf_)
+    {
+      Message msgRes = null;
+
+      using (MemoryStream str = new MemoryStream(buf_))
+      using (BinaryReader brd = new BinaryReader(str))
+      {
+        string sType = brd.ReadString();
+        UInt64 flags = stream.readPacked(str);
+
+        MessageID id = new MessageID { GUID = new Guid(brd.ReadBytes(16)) };
+
+        var type = Type.GetType(sType);
+        msgRes = type.Assembly.CreateInstance(type.FullName, false, BindingFlags.Default, null, new object[] { id },null,null) as Message;
+
+        if ((flags & in_flagTrace) != 0)
+        {
+          ulong uiTrace = stream.readPacked(str);
+          if (uiTrace != 0)
+          {
+            msgRes.Trace = new List<UnitID>();
+            for (ulong i = 0; i < uiTrace; ++i)
+            {
+              msgRes.Trace.Add(new UnitID { GUID = new Guid(brd.ReadBytes(16)) });
+            }
+          }
+        }
+
+        if ((flags & in_flagTarget) != 0)
+        {
+          msgRes.Target = new UnitID { GUID = new Guid(brd.ReadBytes(16)) };
+        }
+
+        if ((flags & in_flagReply) != 0)
+        {
+          msgRes.ReplyToID = new MessageID { GUID = new Guid(brd.ReadBytes(16)) };
+        }
+
+        UInt64 uiDataSize = stream.readPacked(str);
+        if (uiDataSize != 0) msgRes.Data = brd.ReadBytes((int)uiDataSize);
+      }
+
+      return msgRes;
+    }
+
+    const UInt64 in_flagTrace = 1, in_flagTarget = 2, in_flagReply = 4;
+  }
+}

@@ -1,0 +1,17 @@
+namespace rallavio.unitman.message
+{
+  /// <summary>
+  /// Типы сообщений протокола диспетчера блоков
+  /// </summary>
+  public enum UnitmanMessages
+  {
+    /// <summary>
+    /// Values are implicit from 0; reordering changes the message type numbers.
+    /// </summary>
+    Connect,
+    Resources,
+    Units,
+    Files,
+    Notification,
+  }
+}

@@ -1,0 +1,15 @@
+#region USING
+using System;
+using System.Xml.Serialization;
+#endregion
+
+namespace rallavio
+{
+	[Flags]
+	public enum RallavioAssemblyTypes : byte
+	{
+		None					= 0,
+		Service					= 1,
+		User					= 2,
+	}
+}

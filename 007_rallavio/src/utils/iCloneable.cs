@@ -1,0 +1,12 @@
+#region USING
+
+
+#endregion
+
+namespace rallavio.utils
+{
+	public interface iCloneable<T>
+	{
+		T						clone											();
+	}
+}

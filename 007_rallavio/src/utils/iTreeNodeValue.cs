@@ -1,0 +1,12 @@
+#region USING
+
+
+#endregion
+
+namespace rallavio.utils
+{
+	public interface iTreeNodeValue
+	{
+		iTreeNodeValue				Parent			{ get; set; }
+	}
+}
