@@ -41,5 +41,9 @@ namespace rallavio.utils
 		void					Enqueue(T item_);
 	}
 
+	public interface IQueue<T> : IReadOnlyQueue<T>, IWriteOnlyQueue<T>
+	{
+	}
+
 	#endregion
 }
