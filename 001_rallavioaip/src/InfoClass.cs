@@ -20,6 +20,12 @@ namespace rallavio.aip
     [Description("Менеджер модулей")]
     UnitRunner = 0x02,
 
+    /// <summary>
+    /// The unit manager's name in its client and server; the same value as UnitRunner.
+    /// </summary>
+    [Description("Менеджер модулей")]
+    Unitman = UnitRunner,
+
     [Description("Адаптеры БД")]
     Database = 0x03,
 
@@ -55,5 +61,11 @@ namespace rallavio.aip
     /// </summary>
     [Description("Тестер AIP")]
     AIPTester = 200,
+
+    /// <summary>
+    /// Tool units, loaded last by the unit manager client; the same value as AIPTester.
+    /// </summary>
+    [Description("Тестер AIP")]
+    Tool = AIPTester,
   }
 }

@@ -18,6 +18,12 @@ namespace rallavio.aip
 		public RefTableType TableTypeId { get; set; }
 		public long RecId { get; set; }
 
+		// Флаги содержимого; пока ни один не задан, байт всегда 0.
+		[System.Flags]
+		private enum Flags : byte
+		{
+		}
+
 		public override byte[] Data
 		{
 			get

@@ -7,6 +7,11 @@ namespace rallavio.unitman
     /// </summary>
     public enum ParameterUnits
     {
+        /// <summary>
+        /// No unit: GetUnit's answer for a parameter without a unit attribute.
+        /// </summary>
+        None = 0,
+
         // bits (for client - server communication)
         [Description("бит/с")]
         BitPerSec = 10,
@@ -39,6 +44,10 @@ namespace rallavio.unitman
         MBytePerSec = 32,
         [Description("ГБ/с")]
         GBytePerSec = 33,
+
+        // frequency; Normalize steps it by 1000
+        [Description("ГГц")]
+        GHz = 43,
 
         /// <summary>
         /// Percent stands apart at 100, outside the grouped ranges.

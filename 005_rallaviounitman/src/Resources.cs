@@ -19,19 +19,27 @@ namespace rallavio.unitman
     RAM = 2,
     [Source("Win32_LogicalDisk", "Win32_PerfFormattedData_PerfDisk_PhysicalDisk"), Description("том файловой системы")]
     Partition = 3,
+    [Source("Win32_LogicalDisk", "Win32_PerfFormattedData_PerfDisk_PhysicalDisk"), Description("том файловой системы")]
+    HDD = Partition,
     [Source("Win32_NetworkAdapterConfiguration", "Win32_PerfFormattedData_Tcpip_NetworkInterface"), Description("сетевой интерфейс")]
     Network = 4,
     [Source("Win32_OperatingSystem"), Description("операционная система")]
     OS = 5,
     [Source("Win32_PerfFormattedData_PerfProc_Process"), Description("процесс")]
     Process = 6,
+    [Source("Win32_PerfFormattedData_PerfProc_Process"), Description("процесс")]
+    AppMemory = Process,
     /// <summary>
     /// Has no WMI class, so it is not found through a class query.
     /// </summary>
     [Description("SQL сервер")]
     SQL = 7,
+    [Description("SQL сервер")]
+    Software = SQL,
     [Source("Win32_Product"), Description(".Net Framework")]
     Framework = 8,
+    [Source("Win32_Product"), Description(".Net Framework")]
+    NetFramework = Framework,
     [Description("ядро процессора")]
     CPUcore = 9,
     /// <summary>

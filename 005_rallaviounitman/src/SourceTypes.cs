@@ -14,5 +14,10 @@ namespace rallavio.unitman
     WmiPerf = 1,
     Benchmark = 2,
     Counters = 3,
+    // the client's names for the same sources
+    wmi = Wmi,
+    wmiperf = WmiPerf,
+    bench = Benchmark,
+    process = Counters,
   }
 }

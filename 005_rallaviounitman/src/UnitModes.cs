@@ -17,5 +17,15 @@ namespace rallavio.unitman
     ColdReserve,
     [Description("горячий резерв")]
     HotReserve,
+    /// <summary>
+    /// The client's name for ColdReserve: the unit is stopped and stays loaded.
+    /// </summary>
+    [Description("холодный резерв")]
+    Stop = ColdReserve,
+    /// <summary>
+    /// The unit is stopped and unloaded.
+    /// </summary>
+    [Description("деактивирован")]
+    Deactivate = 3,
   }
 }

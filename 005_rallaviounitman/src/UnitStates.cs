@@ -16,5 +16,9 @@ namespace rallavio.unitman
     Loaded,
     [Description("запущен")]
     Started,
+    [Description("выгружен")]
+    Unloaded,
+    [Description("ошибка")]
+    Error,
   }
 }

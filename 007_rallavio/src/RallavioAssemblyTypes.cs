@@ -10,6 +10,7 @@ namespace rallavio
 	{
 		None					= 0,
 		Service					= 1,
+		System					= Service,		// имя в клиенте менеджера модулей
 		User					= 2,
 	}
 }

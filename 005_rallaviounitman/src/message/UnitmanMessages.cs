@@ -13,5 +13,14 @@ namespace rallavio.unitman.message
     Units,
     Files,
     Notification,
+    UnitsState,
+    sendResources,
+    NeedFiles,
+    GetUnitsForHost,
   }
+}
+
+// Named in usings of this assembly; holds no types of its own.
+namespace rallavio.aip.message
+{
 }
