@@ -160,7 +160,7 @@ namespace rallavio.unitman.client
         /// </summary>
         Resource SingleParameterResource(Resources resName, ResourceParameters parName)
         {
-            Resource r = new rallavio.unitman.message.Resource(new ResourceParameter[]
+            Resource r = new Resource(new ResourceParameter[]
             {
                 new ResourceParameter() { Name = parName },
             })

@@ -140,7 +140,7 @@ namespace rallavio.unitman.client
                 {
                   // A unit whose stop throws still takes part as an already completed task, so one
                   // failure cannot block WhenAll.
-                  var stop = Task.FromResult<Object>(null);
+                  Task stop = Task.FromResult<Object>(null);
 
                   try
                   {
@@ -420,7 +420,7 @@ namespace rallavio.unitman.client
 
             // When the unit file is this executable, the agent's own unit is used instead of
             // loading an assembly.
-            if (unitFile.Name == Path.GetFileName(Environment.GetCommandLineArgs()[0]))
+            if (unitFile.Name == Path.GetFileName(typeof(Program).Assembly.Location))
             {
               unit = Program.Unit;
             }
