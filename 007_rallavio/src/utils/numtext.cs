@@ -11,25 +11,25 @@ namespace rallavio.utils
             // Russian plural rule: 5 to 20 and last digits 0 or 5 to 9 take the genitive plural, 1
             // the singular, 2 to 4 the paucal; 21 gives "день", but 111 gives "день" too since
             // only 5 to 20 are excepted.
-            return n >= 5 && n <= 20 ? "дней" : n10 == 1 ? "день" : (n10 >= 2 && n10 <= 4 ? "дня" : "дней");
+            return n % 100 >= 5 && n % 100 <= 20 ? "дней" : n10 == 1 ? "день" : (n10 >= 2 && n10 <= 4 ? "дня" : "дней");
         }
 
         public static String weeks(int n)
         {
             int n10 = n % 10;
-            return n >= 5 && n <= 20 ? "недель" : n10 == 1 ? "неделя" : (n10 >= 2 && n10 <= 4 ? "недели" : "недель");
+            return n % 100 >= 5 && n % 100 <= 20 ? "недель" : n10 == 1 ? "неделя" : (n10 >= 2 && n10 <= 4 ? "недели" : "недель");
         }
 
         public static String months(int n)
         {
             int n10 = n % 10;
-            return n >= 5 && n <= 20 ? "месяцев" : n10 == 1 ? "месяц" : (n10 >= 2 && n10 <= 4 ? "месяца" : "месяцев");
+            return n % 100 >= 5 && n % 100 <= 20 ? "месяцев" : n10 == 1 ? "месяц" : (n10 >= 2 && n10 <= 4 ? "месяца" : "месяцев");
         }
 
         public static String years(int n)
         {
             int n10 = n % 10;
-            return n >= 5 && n <= 20 ? "лет" : n10 == 1 ? "год" : (n10 >= 2 && n10 <= 4 ? "года" : "лет");
+            return n % 100 >= 5 && n % 100 <= 20 ? "лет" : n10 == 1 ? "год" : (n10 >= 2 && n10 <= 4 ? "года" : "лет");
         }
 
         public static String weakPeriod(TimeSpan time_)

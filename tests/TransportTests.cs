@@ -1,0 +1,147 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+using rallavio.aip;
+using rallavio.atp;
+using rallavio.utils;
+
+public class TransportTests
+{
+    static NetworkMessage waitFor(IReadOnlyQueue<NetworkMessage> queue_)
+    {
+        return queue_.Dequeue(10000);
+    }
+
+    [Fact]
+    public void ChannelsExchangeMessagesWithKnownHostsOnly()
+    {
+        const int port = 17110;
+        var a = new Channel(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port));
+        var b = new Channel(new IPEndPoint(IPAddress.Parse("127.0.0.3"), port));
+        a.start(); b.start();
+        a.addHost(new IPEndPoint(IPAddress.Parse("127.0.0.3"), port));
+        b.addHost(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port));
+        Thread.Sleep(2500);
+
+        var big = Enumerable.Range(0, 100000).Select(i => (byte)i).ToArray();
+        Assert.True(a.send(new NetworkMessage(MessageType.Plain) { Address = IPAddress.Parse("127.0.0.3"), Data = new byte[] { 1, 2 } }).Result);
+        a.send(new NetworkMessage(MessageType.Package) { Address = IPAddress.Parse("127.0.0.3"), Data = big }).Wait();
+        b.send(new NetworkMessage(MessageType.Plain) { Address = IPAddress.Parse("127.0.0.2"), Data = new byte[] { 9 } }).Wait();
+
+        var m1 = waitFor(b.Received);
+        Assert.Equal(new byte[] { 1, 2 }, m1.Data);
+        Assert.Equal(IPAddress.Parse("127.0.0.2"), m1.Address);
+        var m2 = waitFor(b.Received);
+        Assert.Equal(MessageType.Package, m2.MessageType);
+        Assert.Equal(big, m2.Data);
+        Assert.Equal(new byte[] { 9 }, waitFor(a.Received).Data);
+
+        // a host that was never added is disconnected at once
+        using (var stranger = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.4"), 0)))
+        {
+            stranger.Connect(IPAddress.Parse("127.0.0.3"), port);
+            stranger.ReceiveTimeout = 5000;
+            Assert.Equal(0, stranger.GetStream().Read(new byte[1], 0, 1));
+        }
+
+        b.removeHost(IPAddress.Parse("127.0.0.2"));
+        Assert.False(b.send(new NetworkMessage(MessageType.Plain) { Address = IPAddress.Parse("127.0.0.2"), Data = new byte[1] }).Result);
+
+        b.stop();
+        Thread.Sleep(500);
+        Assert.ThrowsAny<SocketException>(() => new TcpClient().Connect(IPAddress.Parse("127.0.0.3"), port));
+        a.stop();
+    }
+}
+
+public class TestUnit : ILogicUnit
+{
+    public TestUnit(InfoClass class_, uint type_, int instance_)
+    {
+        var bytes = new UnitID { Class = class_, Type = type_ }.GUID.ToByteArray();
+        bytes[15] = (byte)instance_;
+        ID = new UnitID { GUID = new Guid(bytes) };
+    }
+    public UnitID ID { get; }
+    public IReadOnlyQueue<Message> Incoming { get; set; }
+    public IWriteOnlyQueue<Message> Outgoing { get; set; }
+    public IReadOnlyQueue<Failure> NotDelivered { get; set; }
+    public void send(Message msg_, UnitID target_) { msg_.Target = target_; Outgoing.Enqueue(msg_); }
+}
+
+public class RouterTests
+{
+    static readonly IPAddress A = IPAddress.Parse("127.0.0.2"), B = IPAddress.Parse("127.0.0.3");
+
+    [Fact]
+    public void LocalUnitsExchangeAndUnknownTargetIsNoRoute()
+    {
+        var router = new Router(17120, false);
+        var u1 = new TestUnit(InfoClass.Console, 1, 1);
+        var u2 = new TestUnit(InfoClass.Console, 2, 1);
+        router.add(u1, A);
+        router.add(u2, A);
+
+        u1.send(new Ping(), u2.ID);
+        Assert.IsType<Ping>(u2.Incoming.Dequeue(5000));
+        u2.send(new SimpleMessage("back"), u1.ID);
+        Assert.Equal("back", ((SimpleMessage)u1.Incoming.Dequeue(5000)).Content);
+
+        u1.send(new Ping(), new UnitID { Class = InfoClass.Phone, Type = 9 });
+        Assert.Equal(FailureReason.NoRoute, u1.NotDelivered.Dequeue(5000).Reason);
+
+        var outgoing = u2.Outgoing;
+        router.remove(u2);
+        Assert.DoesNotContain(u2, router.Units);
+        u1.send(new Ping(), u2.ID);
+        Assert.Equal(FailureReason.NoRoute, u1.NotDelivered.Dequeue(5000).Reason);
+    }
+
+    [Fact]
+    public void TwoHostsLinkedBothWays()
+    {
+        const int port = 17130;
+        var ra = new Router(port, false);
+        var rb = new Router(port, false);
+        var ua = new TestUnit(InfoClass.Console, 1, 1);
+        var ub = new TestUnit(InfoClass.Console, 2, 2);
+        ra.add(ua, A);
+        rb.add(ub, B);
+        ra.add(new Link(ua.ID, ub.ID), B);
+        rb.add(new Link(ub.ID, ua.ID), A);
+        Thread.Sleep(2500);
+
+        ua.send(new SimpleMessage("hello"), ub.ID);
+        var got = (SimpleMessage)ub.Incoming.Dequeue(10000);
+        Assert.Equal("hello", got.Content);
+        var reply = new SimpleMessage("reply") { ReplyToID = got.ID };
+        ub.send(reply, ua.ID);
+        var back = (SimpleMessage)ua.Incoming.Dequeue(10000);
+        Assert.Equal("reply", back.Content);
+        Assert.Equal(got.ID.GUID, back.ReplyToID.GUID);
+    }
+
+    [Fact]
+    public void AnnounceReachesOtherRouter()
+    {
+        const int port = 17140;
+        var ra = new Router(port, false);
+        var rb = new Router(port, false);
+        ra.add(new TestUnit(InfoClass.Console, 1, 1), A);
+        rb.add(new TestUnit(InfoClass.Console, 2, 1), B);
+        var received = new TaskCompletionSource<Announce>();
+        rb.WhenAnnounceReceived += a => received.TrySetResult(a);
+
+        ra.AnnounceEndPoint = new IPEndPoint(B, port);
+        var target = new UnitID { Class = InfoClass.Console, Type = 2 };
+        ra.Announce = new Announce { Message = new Ping { Target = target } };
+        Assert.True(received.Task.Wait(10000));
+        ra.Announce = null;
+        Assert.Equal(A, received.Task.Result.HostIP);
+        Assert.Equal(target, received.Task.Result.Message.Target);
+    }
+}
