@@ -48,7 +48,7 @@ namespace rallavio.utils
 				() =>
 				{
 					using (var sr = new StreamReader(_stream, Encoding.UTF8))
-					using (var xr = XmlReader.Create(sr))
+					using (var xr = XmlReader.Create(sr, new XmlReaderSettings { ConformanceLevel = ConformanceLevel.Fragment }))
 					{
 						try
 						{
@@ -58,6 +58,7 @@ namespace rallavio.utils
 								xr.MoveToContent();				// скипает корневые элементы после declaration
 								var xml = XDocument.Load(xr.ReadSubtree());
 								_queIn.Enqueue(xml.Root);
+								xr.Read();						// за пределы прочитанного элемента, к следующему сообщению
 							}
 						}
 						catch
