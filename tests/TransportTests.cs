@@ -58,6 +58,38 @@ public class TransportTests
     }
 }
 
+public class ListLog : ILogger
+{
+    public readonly System.Collections.Concurrent.ConcurrentQueue<string> Lines = new System.Collections.Concurrent.ConcurrentQueue<string>();
+    public Task log(string sFormat_, params object[] arParams_) { Lines.Enqueue(string.Format(sFormat_, arParams_)); return Task.FromResult(0); }
+    public Task log(Exception exc_, string sPrefix_ = null) { Lines.Enqueue(sPrefix_ + exc_.Message); return Task.FromResult(0); }
+}
+
+public class ChannelRestartTests
+{
+    [Fact]
+    public void ChannelRestartsOnceAfterAnExceptionAndKeepsItsHosts()
+    {
+        const int port = 17150;
+        var logA = new ListLog();
+        var a = new Channel(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port)) { Log = logA };
+        var b = new Channel(new IPEndPoint(IPAddress.Parse("127.0.0.3"), port));
+        a.start(); b.start();
+        a.addHost(new IPEndPoint(IPAddress.Parse("127.0.0.3"), port));
+        b.addHost(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port));
+
+        a.addHost(null);    // an exception inside a channel action
+        Thread.Sleep(5000);
+        Assert.Equal(2, logA.Lines.Count(l => l.EndsWith("запущен")));
+
+        b.send(new NetworkMessage(MessageType.Plain) { Address = IPAddress.Parse("127.0.0.2"), Data = new byte[] { 5 } }).Wait();
+        a.send(new NetworkMessage(MessageType.Plain) { Address = IPAddress.Parse("127.0.0.3"), Data = new byte[] { 6 } }).Wait();
+        Assert.Equal(new byte[] { 5 }, a.Received.Dequeue(10000)?.Data);
+        Assert.Equal(new byte[] { 6 }, b.Received.Dequeue(10000)?.Data);
+        a.stop(); b.stop();
+    }
+}
+
 public class TestUnit : ILogicUnit
 {
     public TestUnit(InfoClass class_, uint type_, int instance_)

@@ -139,6 +139,7 @@ public class UtilsNetThreadTests
         Assert.EndsWith(DateTime.Now.ToString("yyyyMMdd") + ".log", dflog.FilePath);
         cLog.BasePath = null;
         cDFLog.BasePath = null;
+        Directory.Delete(dir, true);
     }
 
     class RecordingThread : cThread

@@ -191,6 +191,7 @@ namespace rallavio.atp
             _bRunning = true;
             _tcpServer = new TcpListener(_addr);
             _tcpServer.Start();
+            _dicBus.Values.ToList().ForEach(b => b.open());
             doAcceptClient();
             log("[ATP] CH {0} запущен", _addr);
         }
@@ -205,10 +206,9 @@ namespace rallavio.atp
             // Stopping the listener fails the pending accept, which reaches the error branch of
             // doAcceptClient.
             try { if (_tcpServer != null) _tcpServer.Stop(); } catch { }
-            // The buses are closed and the dictionary is cleared, but the host reference counts
-            // stay. A restart therefore has no buses until hosts are added again.
+            // The buses are closed but kept with the host reference counts, so a restart opens
+            // them again.
             _dicBus.Values.ToList().ForEach(b => b.close());
-            _dicBus.Clear();
             log("[ATP] CH {0} остановлен", _addr);
         }
 
@@ -235,8 +235,9 @@ namespace rallavio.atp
         /// </summary>
         private void doAcceptClient()
         {
+            var server = _tcpServer;
             if (_bRunning)
-                _tcpServer.AcceptTcpClientAsync().ContinueWith(t =>
+                server.AcceptTcpClientAsync().ContinueWith(t =>
                 {
                     if (t.Status == TaskStatus.RanToCompletion)
                     {
@@ -265,10 +266,16 @@ namespace rallavio.atp
                     else
                     {
                         // When an accept fails, the listener is restarted through the background
-                        // thread.
+                        // thread, unless it was stopped on purpose and already replaced.
                         log(t.Exception);
-                        _thread.signal(processStop, _thread);
-                        _thread.signal(processStart, _thread);
+                        _thread.signal(() =>
+                        {
+                            if (_bRunning && server == _tcpServer)
+                            {
+                                processStop();
+                                processStart();
+                            }
+                        });
                     }
                 });
         }

@@ -120,7 +120,8 @@ namespace rallavio.atp
         }
         /// <summary>
         /// Each completed read starts the next one, so one read is outstanding at a time; a
-        /// zero-byte read (the remote side closed) or a cancellation ends the chain.
+        /// cancellation ends the chain, and a zero-byte read (the remote side closed) closes the
+        /// line, so that its bus connects again.
         /// </summary>
         private async Task doRead()
         {
@@ -139,6 +140,8 @@ namespace rallavio.atp
                     Task tRead = handleRead(arbt, n);
                     Task t = doRead();
                 }
+                else if (n == 0)
+                    doClose();
             }
         }
 
