@@ -26,7 +26,7 @@ namespace rallavio.aip
         {
             if (obj_ == null) return;
             var _type = obj_.GetType();
-            if (!_type.IsClass || _type.Assembly.GlobalAssemblyCache) throw new InvalidOperationException();
+            if (!_type.IsClass || isFramework(_type.Assembly)) throw new InvalidOperationException();
             var _props = getProperties(_type, exceptProps.Union(new[] { caller_ }));
             var _nullable = getNullableProperties(_props);
             if (_nullable.Length > 0)
@@ -72,7 +72,7 @@ namespace rallavio.aip
         {
             if (obj_ == null) return;
             var type = obj_.GetType();
-            if (!type.IsClass || type.Assembly.GlobalAssemblyCache) throw new InvalidOperationException();
+            if (!type.IsClass || isFramework(type.Assembly)) throw new InvalidOperationException();
             var props = getProperties(type, exceptProps.Union(new[] { caller_ }));
             var nullable = getNullableProperties(props);
             var flist = new System.Collections.Generic.List<PropertyInfo>();
@@ -116,7 +116,7 @@ namespace rallavio.aip
         {
             if (obj_ == null) throw new InvalidOperationException();
             var type = obj_.GetType();
-            if (type.IsClass && !type.Assembly.GlobalAssemblyCache)
+            if (type.IsClass && !isFramework(type.Assembly))
             {
                 if (obj_ is Message)
                     rallavio.stream.write(ms_, (obj_ as Message).Data, true);
@@ -145,7 +145,7 @@ namespace rallavio.aip
         private static object deBinarize(MemoryStream ms_, Type type_)
         {
 
-            if ((type_.IsClass && !type_.Assembly.GlobalAssemblyCache) || IsListType(type_) || IsDictType(type_))
+            if ((type_.IsClass && !isFramework(type_.Assembly)) || IsListType(type_) || IsDictType(type_))
             {
                 var obj = type_.Assembly.CreateInstance(type_.FullName);
                 if (typeof(Message).IsAssignableFrom(type_))
@@ -194,6 +194,14 @@ namespace rallavio.aip
         private static PropertyInfo[] getNullableProperties(PropertyInfo[] props_)
         {
             return props_.Where(p => !IsListType(p.PropertyType) && !IsDictType(p.PropertyType) && (!p.PropertyType.IsValueType || Nullable.GetUnderlyingType(p.PropertyType) != null)).ToArray();
+        }
+        /// <summary>
+        /// Framework types are written as values. Mono does not report its mscorlib as being in the
+        /// GAC, so it is named here too.
+        /// </summary>
+        private static bool isFramework(Assembly assembly_)
+        {
+            return assembly_.GlobalAssemblyCache || assembly_ == typeof(Object).Assembly;
         }
         private const int nullMaskLength = 8;
         private static readonly Type[] exceptTypes = new[] { typeof(Object), typeof(Message) };

@@ -104,9 +104,7 @@ namespace rallavio.aip
                     DeviceID = mask.HasFlag(Flags.DeviceLevel) ? (int?)stream.readPacked(ms) : null;
                     TimeSet = stream.readDateTime(ms);
                     TimeCancel = stream.readDateTime(ms);
-                    // The value passes through int before widening to long, so only IDs that fit
-                    // in int come back unchanged.
-                    FilterID = mask.HasFlag(Flags.FilterID) ? (long)(int)stream.readPacked(ms) : (long?)null;
+                    FilterID = mask.HasFlag(Flags.FilterID) ? (long)stream.readPacked(ms) : (long?)null;
                     CancelReason = mask.HasFlag(Flags.CancelReason) ? (CaseFilterCancelReason)(int)stream.readPacked(ms) : (CaseFilterCancelReason?)null;
                     UserID = mask.HasFlag(Flags.UserID) ? (int)stream.readPacked(ms) : (int?)null;
                     Remark = mask.HasFlag(Flags.Remark) ? stream.readString(ms) : null;

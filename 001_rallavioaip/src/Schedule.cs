@@ -108,7 +108,8 @@ namespace rallavio.aip
                         // The scheduled day is clamped to the length of the current month, so day
                         // 31 in a 30-day month becomes the 30th.
                         result = new DateTime(dtNow_.Year, dtNow_.Month, Math.Min(Time.Day, nDaysInMou)).Add(Time.TimeOfDay);
-                        if (result < dtNow_)
+                        // A strict schedule also moves on from a date clamped to a short month.
+                        if (result < dtNow_ || (strict && result.Value.Day != Time.Day))
                         {
                             do
                             {

@@ -142,15 +142,12 @@ namespace rallavio.aip
 
 					Flags flags = (Flags)rallavio.stream.readPacked(ms);
 
-					int NeedFlagsByteLength = 8;
-					if (flags.HasFlag(Flags.CaseID)) NeedFlagsByteLength++;
-					
 					DeviceID = (int)rallavio.stream.readPacked(ms);
 					TimeSet = rallavio.stream.readDateTime(ms);
 					TimeCancel = rallavio.stream.readDateTime(ms);
-					Options = (SignalFilterOptions)((int)flags >> NeedFlagsByteLength);
+					Options = (SignalFilterOptions)((int)flags >> 9);
 
-					FilterID = flags.HasFlag(Flags.FilterID) ? (long?)(int)rallavio.stream.readPacked(ms) : null;
+					FilterID = flags.HasFlag(Flags.FilterID) ? (long?)rallavio.stream.readPacked(ms) : null;
 					ZoneNo = flags.HasFlag(Flags.ZoneNo) ? (int?)rallavio.stream.readPacked(ms) : null;
 					DeviceTypeSignalID = flags.HasFlag(Flags.SignalID) ? (int?)rallavio.stream.readPacked(ms) : null;
 					CancelReason = flags.HasFlag(Flags.CancelReason) ? (SignalFilterCancelReason?)rallavio.stream.readPacked(ms) : null;
