@@ -100,6 +100,8 @@ public sealed class ClientHost : IDisposable
 
     public void StartClient()
     {
+        // OnStop ends the process before mono-service removes its lock file
+        File.Delete(Path.Combine(Root, "client.lock"));
         _client = start("mono-service", $"--no-daemon -l:\"{Path.Combine(Root, "client.lock")}\" -d:\"{ClientDir}\" UnitManClient.exe", ClientDir);
     }
 
@@ -127,18 +129,26 @@ public sealed class ClientHost : IDisposable
             throw new Xunit.Sdk.XunitException($"no line with {string.Join(" + ", parts_)}:\n" + string.Join("\n", _lines));
     }
 
+    /// <summary>The printed lines not yet looked at.</summary>
+    public string[] Unread()
+    {
+        lock (_lines) return _lines.Skip(_nRead).ToArray();
+    }
+
+    public string ClientLog => string.Join("\n", Directory.GetFiles(Path.Combine(ClientDir, "Log"), "UnitManClient*").Select(File.ReadAllText));
+
     public string UnitLog(Guid unit_)
     {
         var file = Directory.GetFiles(Path.Combine(ClientDir, "Log"), "*Unit_" + unit_ + "_*").SingleOrDefault();
         return file == null ? "" : File.ReadAllText(file);
     }
 
-    public void WaitForUnitLog(Guid unit_, string sText_, int nSeconds_ = 20)
+    public void WaitForUnitLog(Guid unit_, string sText_, int nSeconds_ = 20, int nTimes_ = 1)
     {
         var until = DateTime.UtcNow.AddSeconds(nSeconds_);
-        while (!UnitLog(unit_).Contains(sText_))
+        while (UnitLog(unit_).Split('\n').Count(l => l.Contains(sText_)) < nTimes_)
         {
-            if (DateTime.UtcNow > until) throw new Xunit.Sdk.XunitException($"unit {unit_} did not log '{sText_}':\n{UnitLog(unit_)}");
+            if (DateTime.UtcNow > until) throw new Xunit.Sdk.XunitException($"unit {unit_} did not log '{sText_}':\n{UnitLog(unit_)}\n{ClientLog}");
             Thread.Sleep(100);
         }
     }

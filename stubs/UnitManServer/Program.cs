@@ -50,8 +50,12 @@ namespace rallavio.unitman.server
 
     List<UnitInfo> readUnits()
     {
+      List<UnitInfo> units;
       using (var stream = File.OpenRead(Path.Combine(_sFolder, "units.xml")))
-        return (List<UnitInfo>)new XmlSerializer(typeof(List<UnitInfo>)).Deserialize(stream);
+        units = (List<UnitInfo>)new XmlSerializer(typeof(List<UnitInfo>)).Deserialize(stream);
+      // the config travels to the client as text
+      units.ForEach(u => u.ConfigStr = u.Config?.ToString());
+      return units;
     }
 
     void sendClient(object content_)
