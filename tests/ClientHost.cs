@@ -33,7 +33,7 @@ public sealed class ClientHost : IDisposable
         var bin = AppDomain.CurrentDomain.BaseDirectory;
         Directory.CreateDirectory(Path.Combine(ServerDir, "files"));
         Directory.CreateDirectory(ClientDir);
-        foreach (var file in Directory.GetFiles(bin, "rallavio*.dll").Concat(new[] { "aip.dll", "System.Threading.Tasks.Dataflow.dll", "UnitManClient.exe" }.Select(f => Path.Combine(bin, f))))
+        foreach (var file in Directory.GetFiles(bin, "rallavio*.dll").Concat(new[] { "aip.dll", "System.Threading.Tasks.Dataflow.dll", "System.Management.dll", "UnitManClient.exe" }.Select(f => Path.Combine(bin, f))))
             if (!Path.GetFileName(file).Contains("tests"))
                 File.Copy(file, Path.Combine(ClientDir, Path.GetFileName(file)));
         File.Copy(Path.Combine(bin, "SampleUnit.dll"), Path.Combine(ServerDir, "files", "SampleUnit.dll"));

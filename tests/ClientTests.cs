@@ -163,6 +163,34 @@ public class ClientJobTests
     }
 
     [Fact]
+    public void ResourcesGoStaticAtOnceDynamicEveryMinute()
+    {
+        using (var host = new ClientHost(17480))
+        {
+            host.Resources(
+                new Resource(new[] { new ResourceParameter { Name = ResourceParameters.OsVersion } }) { Name = Resources.OS },
+                new Resource(new[] { new ResourceParameter { Name = ResourceParameters.MemLimit }, new ResourceParameter { Name = ResourceParameters.MemAvailable, IsDynamic = true } }) { Name = Resources.RAM });
+            host.Units(ClientHost.Sample(1));
+            host.StartServer();
+            host.WaitFor(10, "stand-in server");
+            host.StartClient();
+            var fingerprint = host.WaitFor(20, "Connect from").Split(' ')[3];
+            Assert.NotEqual(rallavio.ext.hash("") + ":17480", fingerprint);
+
+            host.WaitFor(10, "sendResources");
+            // Mono names an enum value by its first name: Version for OsVersion, RAMphSize for MemLimit
+            host.WaitFor(5, "OS[", "Version = " + Environment.OSVersion.Version);
+            Assert.Matches(@"RAM\[\] (RAMphSize|MemLimit) = [1-9]\d+$", host.WaitFor(5, "RAM[]"));
+            host.WaitFor(75, "sendResources");
+            Assert.Matches(@"RAM\[\] (RAMphFree|MemAvailable) = [1-9]\d+$", host.WaitFor(5, "RAM[]"));
+
+            host.StopClient();
+            host.StartClient();
+            Assert.Equal(fingerprint, host.WaitFor(20, "Connect from").Split(' ')[3]);
+        }
+    }
+
+    [Fact]
     public void ServerAssignsTheClientsOwnUnit()
     {
         var own = new UnitInfo { Type = 1, Class = rallavio.aip.InfoClass.Unitman, Name = "UnitManClient", GUID = ClientHost.ClientGuid, Mode = UnitModes.Active, UnitFileId = 7, AssemblyType = rallavio.RallavioAssemblyTypes.System };

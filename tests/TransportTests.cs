@@ -16,6 +16,17 @@ public class TransportTests
         return queue_.Dequeue(10000);
     }
 
+    /// <summary>Sends probes until one arrives: the buses connect in the background.</summary>
+    public static void waitLinked(Action send_, Func<bool> received_)
+    {
+        for (int i = 0; i < 60; i++)
+        {
+            send_();
+            if (received_()) return;
+        }
+        throw new Xunit.Sdk.XunitException("the link did not come up");
+    }
+
     [Fact]
     public void ChannelsExchangeMessagesWithKnownHostsOnly()
     {
@@ -25,7 +36,10 @@ public class TransportTests
         a.start(); b.start();
         a.addHost(new IPEndPoint(IPAddress.Parse("127.0.0.3"), port));
         b.addHost(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port));
-        Thread.Sleep(2500);
+        waitLinked(() => a.send(new NetworkMessage(MessageType.AESKeyRequest) { Address = IPAddress.Parse("127.0.0.3"), Data = new byte[0] }), () => b.Received.Dequeue(500) != null);
+        waitLinked(() => b.send(new NetworkMessage(MessageType.AESKeyRequest) { Address = IPAddress.Parse("127.0.0.2"), Data = new byte[0] }), () => a.Received.Dequeue(500) != null);
+        Thread.Sleep(500);
+        while (a.Received.Dequeue(0) != null || b.Received.Dequeue(0) != null) { }
 
         var big = Enumerable.Range(0, 100000).Select(i => (byte)i).ToArray();
         Assert.True(a.send(new NetworkMessage(MessageType.Plain) { Address = IPAddress.Parse("127.0.0.3"), Data = new byte[] { 1, 2 } }).Result);
@@ -79,9 +93,12 @@ public class ChannelRestartTests
         b.addHost(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port));
 
         a.addHost(null);    // an exception inside a channel action
-        Thread.Sleep(5000);
-        Assert.Equal(2, logA.Lines.Count(l => l.EndsWith("запущен")));
+        Func<int> starts = () => logA.Lines.Count(l => l.EndsWith("запущен"));
+        for (int i = 0; i < 200 && starts() < 2; i++) Thread.Sleep(100);
+        Thread.Sleep(3000);
+        Assert.Equal(2, starts());
 
+        // both hosts are served again, the first message after the restart included
         b.send(new NetworkMessage(MessageType.Plain) { Address = IPAddress.Parse("127.0.0.2"), Data = new byte[] { 5 } }).Wait();
         a.send(new NetworkMessage(MessageType.Plain) { Address = IPAddress.Parse("127.0.0.3"), Data = new byte[] { 6 } }).Wait();
         Assert.Equal(new byte[] { 5 }, a.Received.Dequeue(10000)?.Data);
@@ -145,7 +162,10 @@ public class RouterTests
         rb.add(ub, B);
         ra.add(new Link(ua.ID, ub.ID), B);
         rb.add(new Link(ub.ID, ua.ID), A);
-        Thread.Sleep(2500);
+        TransportTests.waitLinked(() => ua.send(new Ping(), ub.ID), () => ub.Incoming.Dequeue(500) != null);
+        TransportTests.waitLinked(() => ub.send(new Ping(), ua.ID), () => ua.Incoming.Dequeue(500) != null);
+        Thread.Sleep(500);
+        while (ua.Incoming.Dequeue(0) != null || ub.Incoming.Dequeue(0) != null) { }
 
         ua.send(new SimpleMessage("hello"), ub.ID);
         var got = (SimpleMessage)ub.Incoming.Dequeue(10000);
