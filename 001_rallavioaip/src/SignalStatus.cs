@@ -18,7 +18,7 @@ namespace rallavio.aip
 		public RefTableType TableTypeId { get; set; }
 		public long RecId { get; set; }
 
-		// Флаги содержимого; пока ни один не задан, байт всегда 0.
+		// Content flags; none is defined yet, so the byte is always 0.
 		[System.Flags]
 		private enum Flags : byte
 		{
