@@ -37,6 +37,9 @@ namespace rallavio.unitman.client
     // Отпечаток хоста
     public string Apid { get; set; }
 
+    // Этот хост для сервера
+    private HostID Host => new HostID { Fingerprint = Apid, Port = Program.Config.AIPport };
+
     public override XElement Config { get; set; }
     public override IDictionary<string, object> Resources { get; set; }
 
@@ -85,14 +88,14 @@ namespace rallavio.unitman.client
       }
 
       if (!_bConnected)
-        SendServer(UnitmanMessages.Connect, new HostID { Fingerprint = Apid, Port = Program.Config.AIPport });
+        SendServer(UnitmanMessages.Connect, Host);
       else if (silence > TimeSpan.FromMilliseconds(Program.PingDelay / 2))
         Send(new Ping { Target = ServerID });
     }
 
     public void SendServer(UnitmanMessages type_, object content_)
     {
-      Send(new SimpleMessage(new ToServerMessage(type_, content_, new HostID { Fingerprint = Apid, Port = Program.Config.AIPport })) { Target = ServerID });
+      Send(new SimpleMessage(new ToServerMessage(type_, content_, Host)) { Target = ServerID });
     }
 
     public void Send(Message msg_)

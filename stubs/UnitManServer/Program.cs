@@ -53,8 +53,10 @@ namespace rallavio.unitman.server
       List<UnitInfo> units;
       using (var stream = File.OpenRead(Path.Combine(_sFolder, "units.xml")))
         units = (List<UnitInfo>)new XmlSerializer(typeof(List<UnitInfo>)).Deserialize(stream);
-      // the config travels to the client as text
+      // the config travels to the client as text; a file without a version has its own
       units.ForEach(u => u.ConfigStr = u.Config?.ToString());
+      foreach (var file in units.SelectMany(u => u.Files).Where(f => f.FileVersion == null))
+        file.FileVersion = AssemblyName.GetAssemblyName(Path.Combine(_sFolder, "files", file.Name)).Version;
       return units;
     }
 
@@ -64,14 +66,11 @@ namespace rallavio.unitman.server
     }
 
     /// <summary>
-    /// Units with their files' versions (units.xml, else the file in files/); for a dynamic unit a
-    /// ResultResponse with its UnitID follows.
+    /// The units; for a dynamic unit a ResultResponse with its UnitID follows.
     /// </summary>
     public void SendUnits()
     {
       var units = readUnits();
-      foreach (var file in units.SelectMany(u => u.Files).Where(f => f.FileVersion == null))
-        file.FileVersion = AssemblyName.GetAssemblyName(Path.Combine(_sFolder, "files", file.Name)).Version;
       sendClient(new ToClientMessage(UnitmanMessages.Units, units));
       foreach (var unit in units.Where(u => u.IsDynamic))
         sendClient(new ResultResponse { Id = (UnitID)unit.GUID });
@@ -122,11 +121,7 @@ namespace rallavio.unitman.server
               {
                 unit.Files.RemoveAll(f => !ids.Contains(f.Id));
                 foreach (var file in unit.Files)
-                {
-                  var path = Path.Combine(_sFolder, "files", file.Name);
-                  file.Data = File.ReadAllBytes(path);
-                  file.FileVersion = file.FileVersion ?? AssemblyName.GetAssemblyName(path).Version;
-                }
+                  file.Data = File.ReadAllBytes(Path.Combine(_sFolder, "files", file.Name));
               }
               sendClient(new ToClientMessage(UnitmanMessages.Files, units));
               break;

@@ -33,6 +33,14 @@ namespace System.Management
             return _dicClasses.TryGetValue(sClass_, out instances) ? instances().ToList() : Enumerable.Empty<IDictionary<string, object>>();
         }
 
+        /// <summary>Two readings a sample apart.</summary>
+        private static Tuple<T, T> sample<T>(Func<T> read_)
+        {
+            var before = read_();
+            Thread.Sleep(_cnSampleMs);
+            return Tuple.Create(before, read_());
+        }
+
         /// <summary>/proc/meminfo in kB.</summary>
         private static Dictionary<string, ulong> memInfo()
         {
@@ -93,9 +101,8 @@ namespace System.Management
         private static ushort cpuLoad()
         {
             Func<ulong[]> read = () => File.ReadLines("/proc/stat").First().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(ulong.Parse).ToArray();
-            var before = read();
-            Thread.Sleep(_cnSampleMs);
-            var after = read();
+            var readings = sample(read);
+            ulong[] before = readings.Item1, after = readings.Item2;
             double total = after.Zip(before, (a, b) => (double)(a - b)).Sum(), idle = (after[3] - before[3]) + (after.Length > 4 ? after[4] - before[4] : 0);
             return (ushort)(total == 0 ? 0 : Math.Round(100 * (1 - idle / total)));
         }
@@ -129,9 +136,8 @@ namespace System.Management
             var devices = File.ReadAllLines("/proc/self/mountinfo").Select(l => l.Split(' ')).GroupBy(p => p[4]).ToDictionary(g => g.Key, g => g.Last()[2]);
             Func<Dictionary<string, ulong[]>> read = () => File.ReadAllLines("/proc/diskstats").Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 .GroupBy(p => p[0] + ":" + p[1]).ToDictionary(g => g.Key, g => g.First().Skip(3).Select(ulong.Parse).ToArray());
-            var before = read();
-            Thread.Sleep(_cnSampleMs);
-            var after = read();
+            var readings = sample(read);
+            Dictionary<string, ulong[]> before = readings.Item1, after = readings.Item2;
             double seconds = _cnSampleMs / 1000.0;
             for (int i = 0; i < drives.Count; i++)
             {
@@ -172,13 +178,12 @@ namespace System.Management
         private static IEnumerable<IDictionary<string, object>> interfaceRates()
         {
             var nics = enabledInterfaces().ToList();
-            var before = nics.Select(n => n.GetIPv4Statistics()).Select(s => new[] { s.BytesReceived, s.BytesSent }).ToList();
-            Thread.Sleep(_cnSampleMs);
+            var readings = sample(() => nics.Select(n => n.GetIPv4Statistics()).Select(s => new[] { s.BytesReceived, s.BytesSent }).ToList());
             double seconds = _cnSampleMs / 1000.0;
             for (int i = 0; i < nics.Count; i++)
             {
-                var stats = nics[i].GetIPv4Statistics();
-                ulong received = (ulong)((stats.BytesReceived - before[i][0]) / seconds), sent = (ulong)((stats.BytesSent - before[i][1]) / seconds);
+                long[] before = readings.Item1[i], after = readings.Item2[i];
+                ulong received = (ulong)((after[0] - before[0]) / seconds), sent = (ulong)((after[1] - before[1]) / seconds);
                 yield return new Dictionary<string, object>
                 {
                     ["Name"] = nics[i].Description,
