@@ -8,9 +8,9 @@ namespace rallavio.utils
         public static String days(int n)
         {
             int n10 = n % 10;
-            // Russian plural rule: 5 to 20 and last digits 0 or 5 to 9 take the genitive plural, 1
-            // the singular, 2 to 4 the paucal; 21 gives "день", but 111 gives "день" too since
-            // only 5 to 20 are excepted.
+            // Russian plural rule on the last two digits: 5 to 20 take the genitive plural, so 111 to
+            // 114 give "дней"; else a last digit 1 takes the singular (21 and 121 give "день"), 2 to 4
+            // the paucal, 0 or 5 to 9 the genitive plural.
             return n % 100 >= 5 && n % 100 <= 20 ? "дней" : n10 == 1 ? "день" : (n10 >= 2 && n10 <= 4 ? "дня" : "дней");
         }
 
