@@ -29,11 +29,7 @@ namespace rallavio
         /// <summary>a_ + первые nCount_ байт buf_.</summary>
         public static byte[] append(this byte[] a_, byte[] buf_, int nCount_)
         {
-            int nLen = a_ == null ? 0 : a_.Length;
-            var arbt = new byte[nLen + nCount_];
-            if (nLen > 0) Buffer.BlockCopy(a_, 0, arbt, 0, nLen);
-            if (nCount_ > 0) Buffer.BlockCopy(buf_, 0, arbt, nLen, nCount_);
-            return arbt;
+            return a_.ringAppend(buf_, 0, nCount_);
         }
 
         /// <summary>a_, удлинённый на nCount_ нулевых байт.</summary>
@@ -74,7 +70,7 @@ namespace rallavio
             int nRest = buf_ == null ? 0 : buf_.Length - nConsumed_;
             var arbt = new byte[nRest + nCount_];
             if (nRest > 0) Buffer.BlockCopy(buf_, nConsumed_, arbt, 0, nRest);
-            Buffer.BlockCopy(chunk_, 0, arbt, nRest, nCount_);
+            if (nCount_ > 0) Buffer.BlockCopy(chunk_, 0, arbt, nRest, nCount_);
             return arbt;
         }
 
