@@ -93,6 +93,14 @@ public sealed class ClientHost : IDisposable
         _server = start("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UnitManServer.exe")}\" \"{ServerDir}\"", ServerDir);
     }
 
+    /// <summary>The server, and once it runs, the client.</summary>
+    public void Start()
+    {
+        StartServer();
+        WaitFor(10, "stand-in server");
+        StartClient();
+    }
+
     public void StopServer()
     {
         if (_server != null && !_server.HasExited) { _server.Kill(); _server.WaitForExit(); }

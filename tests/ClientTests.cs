@@ -14,9 +14,7 @@ public class ClientTests
         using (var host = new ClientHost(17400))
         {
             host.Units(ClientHost.Sample(1));
-            host.StartServer();
-            host.WaitFor(10, "stand-in server");
-            host.StartClient();
+            host.Start();
 
             Assert.Matches("Connect from [0-9A-F]{40}:17400", host.WaitFor(20, "Connect from"));
             host.WaitFor(10, "NeedFiles");
@@ -41,9 +39,7 @@ public class ClientJobTests
     {
         var host = new ClientHost(nPort_, sAnnounceTarget_);
         host.Units(units_.Length == 0 ? new[] { ClientHost.Sample(1) } : units_);
-        host.StartServer();
-        host.WaitFor(10, "stand-in server");
-        host.StartClient();
+        host.Start();
         host.WaitFor(30, "unit Sample1", "Started");
         return host;
     }
@@ -74,9 +70,7 @@ public class ClientJobTests
         {
             host.WriteSettings(bSuppressDowngrade_: true);
             host.Units(ClientHost.Sample(1));
-            host.StartServer();
-            host.WaitFor(10, "stand-in server");
-            host.StartClient();
+            host.Start();
             host.WaitFor(30, "unit Sample1", "Started");
 
             // a newer build of the unit file on the server
@@ -128,9 +122,7 @@ public class ClientJobTests
         using (var host = new ClientHost(17440))
         {
             host.Units(unit);
-            host.StartServer();
-            host.WaitFor(10, "stand-in server");
-            host.StartClient();
+            host.Start();
             // held while the unit waits for its file, sent on once it has started
             host.WaitFor(30, "unit Sample1", "Assigned");
             host.WaitFor(15, "ResultResponse Id=" + S1);
@@ -171,9 +163,7 @@ public class ClientJobTests
                 new Resource(new[] { new ResourceParameter { Name = ResourceParameters.OsVersion } }) { Name = Resources.OS },
                 new Resource(new[] { new ResourceParameter { Name = ResourceParameters.MemLimit }, new ResourceParameter { Name = ResourceParameters.MemAvailable, IsDynamic = true } }) { Name = Resources.RAM });
             host.Units(ClientHost.Sample(1));
-            host.StartServer();
-            host.WaitFor(10, "stand-in server");
-            host.StartClient();
+            host.Start();
             var fingerprint = host.WaitFor(20, "Connect from").Split(' ')[3];
             Assert.NotEqual(rallavio.ext.hash("") + ":17480", fingerprint);
 
