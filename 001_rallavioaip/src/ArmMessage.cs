@@ -380,7 +380,7 @@ namespace rallavio.aip
     CancelByRemoteDisarm = 2,
 
     [Description("Отменять по снятию")]
-    CancelByDisarm = 3,
+    CancelByDisarm = 1,
 
     [Description("Быстрый фильтр (по TTL последнего сигнала)")]
     TTLMode = 4,

@@ -119,13 +119,15 @@ namespace rallavio.aip
                         rallavio.stream.write(ms, Name ?? "");
                         rallavio.stream.writePacked(ms, (UInt64)Type);
 
+                        // Postponed runs out with time: read once, so the mask and the value agree.
+                        var postponed = Postponed;
                         var mask = (UInt64)((IsUpdate ? 1 : 0x00) |
                             (Signals.Any() ? 0x0002 : 0x00) |
                             (OpenSignal != null ? 0x0004 : 0x00) |
                             (CloseSignal != null ? 0x0008 : 0x00) |
                             (ObjectID.HasValue ? 0x0010 : 0x00) |
                             (IsClosed ? 0x0020 : 0x00) |
-                            (Postponed.HasValue ? 0x0040 : 0x00) |
+                            (postponed.HasValue ? 0x0040 : 0x00) |
                             (Stopped.HasValue ? 0x0080 : 0x00) |
                             (Priority.HasValue ? 0x0100 : 0x00) |
                             (MainSignal != null ? 0x0200 : 0x00) |
@@ -148,7 +150,7 @@ namespace rallavio.aip
                         if(OpenSignal != null) rallavio.stream.writePacked(ms, (UInt64)Array.IndexOf(_signals, OpenSignal));
                         if(CloseSignal != null) rallavio.stream.writePacked(ms, (UInt64)Array.IndexOf(_signals, CloseSignal));
                         if(ObjectID.HasValue) rallavio.stream.writePacked(ms, (UInt64)ObjectID.Value);
-                        if(Postponed.HasValue) rallavio.stream.write(ms, Postponed.Value);
+                        if(postponed.HasValue) rallavio.stream.write(ms, postponed.Value);
                         if(Stopped.HasValue) rallavio.stream.write(ms, Stopped.Value);
                         if(Priority.HasValue) rallavio.stream.write(ms, (Int64)Priority.Value);
                         if(MainSignal != null) rallavio.stream.writePacked(ms, (UInt64)Array.IndexOf(_signals, MainSignal));

@@ -69,8 +69,8 @@ namespace rallavio.aip {
             TimeReset != null &&
             (
                 TimeReset <= DateTime.UtcNow ||
-                TimeReset < Schedule.calcNext(DateTime.UtcNow) ||
-                Schedule.Mode == Schedule.RepeatMode.OneTime
+                TimeReset < Schedule?.calcNext(DateTime.UtcNow) ||
+                Schedule?.Mode == Schedule.RepeatMode.OneTime
             );
 
         //--------------------------------------------------------------------
@@ -194,7 +194,7 @@ namespace rallavio.aip {
         public CommandSchedulerCommand() { }
         public CommandSchedulerCommand(MessageID id_) : base(id_) { }
         /// <summary>
-        /// Schedule is shared with the source instead of copied, and Remark is not copied.
+        /// Schedule is shared with the source instead of copied.
         /// </summary>
         public CommandSchedulerCommand(CommandSchedulerCommand cmd_) {
             this.Command = new Command(cmd_.Command);
@@ -202,6 +202,7 @@ namespace rallavio.aip {
             this.ScheduleID = cmd_.ScheduleID;
             this.TimeSet = cmd_.TimeSet;
             this.TimeReset = cmd_.TimeReset;
+            this.Remark = cmd_.Remark;
         }
 
         #endregion

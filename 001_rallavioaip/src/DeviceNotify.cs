@@ -63,6 +63,7 @@ namespace rallavio.aip {
                             throw new VersionException(nVer, _ncVersion);
 
                         // Type Base
+                        DeviceTypeBase = new List<int>();
                         if (ms.readBoolean()) {
                             // Each element takes at least one byte, so a count above the remaining
                             // bytes cannot be valid and is refused before any element is read.

@@ -134,11 +134,12 @@ namespace rallavio.aip {
         public DeviceRouting() { }
         public DeviceRouting(MessageID id_) : base(id_) { }
         /// <summary>
-        /// Only DeviceObjects is copied; IsUpdate and AlarmedDevices keep their defaults in the new
-        /// instance.
+        /// DeviceObjects and AlarmedDevices are copied into new collections.
         /// </summary>
         public DeviceRouting(DeviceRouting routing_) {
+            IsUpdate = routing_.IsUpdate;
             DeviceObjects = new Dictionary<int, int>(routing_.DeviceObjects);
+            AlarmedDevices = new SortedSet<int>(routing_.AlarmedDevices);
         }
 
         #endregion

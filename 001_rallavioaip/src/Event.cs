@@ -121,9 +121,11 @@ namespace rallavio.aip
 							{
 								ParameterType typ = (ParameterType)rallavio.stream.readPacked(ms);
 								Parameter p = Parameter.createInstance(typ);
-								// When createInstance returns null, the entry is not stored and no
-								// body is read for it.
-								if (p != null)
+								// A body carries no length, so an unknown type ends the list: the
+								// bodies after it cannot be found.
+								if (p == null)
+									break;
+								else
 								{
 									p.read(br);
 									// The indexer is used instead of Add, so a repeated type keeps

@@ -60,7 +60,7 @@ namespace rallavio.aip
     /// </returns>
     public Message clone() 
     {
-      Message msgClone = Activator.CreateInstance(GetType()) as Message;
+      Message msgClone = Activator.CreateInstance(GetType(), ID) as Message;
 
       msgClone.ID = ID;
       msgClone.Data = this.Data;

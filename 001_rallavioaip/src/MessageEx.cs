@@ -68,15 +68,18 @@ namespace rallavio.aip
 
         MessageID id = new MessageID { GUID = new Guid(brd.ReadBytes(16)) };
 
+        // Only a Message type is built from the received name.
         var type = Type.GetType(sType);
+        if (type == null || !typeof(Message).IsAssignableFrom(type))
+          throw new InvalidDataException("Not a message type: " + sType);
         msgRes = type.Assembly.CreateInstance(type.FullName, false, BindingFlags.Default, null, new object[] { id },null,null) as Message;
 
         if ((flags & in_flagTrace) != 0)
         {
           ulong uiTrace = stream.readPacked(str);
+          msgRes.Trace = new List<UnitID>();
           if (uiTrace != 0)
           {
-            msgRes.Trace = new List<UnitID>();
             for (ulong i = 0; i < uiTrace; ++i)
             {
               msgRes.Trace.Add(new UnitID { GUID = new Guid(brd.ReadBytes(16)) });

@@ -88,12 +88,12 @@ namespace rallavio.aip
 		}
 
 		/// <summary>
-		/// The class comes from the ParameterAttribute on the enum member. Activator.CreateInstance
-		/// fails for a member with no attribute, because hClass is null then.
+		/// The class comes from the ParameterAttribute on the enum member; a type with no class
+		/// gives null.
 		/// </summary>
 		public static Parameter createInstance(ParameterType type_) {
 			Type hClass = _dicParamTypeClasses.tryGetValue(type_);
-			Parameter prm = Activator.CreateInstance(hClass) as Parameter;
+			Parameter prm = hClass == null ? null : Activator.CreateInstance(hClass) as Parameter;
 			if (prm != null)
 				prm.Type = type_;
 			return prm;

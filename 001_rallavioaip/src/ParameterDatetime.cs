@@ -64,7 +64,7 @@ namespace rallavio.aip {
 					prmDiff = new ParameterDatetime { Type = this.Type };
 
 					// compress delta
-					bool bMultiple1000 = ((msDelta % 1000) != 0 || (Math.Abs(msDelta) > 1000000));
+					bool bMultiple1000 = ((msDelta % 1000) == 0 || (Math.Abs(msDelta) > 1000000));
 					uint uiHead = (uint)((bMultiple1000 ? 0x80 : 0) | (msDelta < 0 ? 0x40 : 0));
 
 					uint uiAbsDelta = (uint)(Math.Abs(msDelta) / (bMultiple1000 ? 1000 : 1));
@@ -104,8 +104,8 @@ namespace rallavio.aip {
 					// calc back
 					int iDeltaMs = (int)uiAbsDelta * ((uiHead & 0x40) == 0 ? 1 : -1) * ((uiHead & 0x80) == 0 ? 1 : 1000);
 
-					// add BACK rounded delta to previous gps time
-					prmDiff.Value = Value.AddMilliseconds(iDeltaMs);
+					// add BACK rounded delta to the decoder's previous gps time
+					prmDiff.Value = ((ParameterDatetime)prmPrevErr_).Value.AddMilliseconds(iDeltaMs);
 				}
 
 

@@ -50,8 +50,8 @@ namespace rallavio.aip
 		/// <summary>
 		/// Returns null when the value is unchanged, and then writes nothing. Otherwise it encodes
 		/// against prmPrevErr_, the value the decoder holds, so that rounding error does not pile
-		/// up over a chain of diffs. The returned parameter is the decoder's value (Value +
-		/// fdErr... the error term from writeFloat).
+		/// up over a chain of diffs. The returned parameter is the decoder's value: prmPrevErr_ plus
+		/// the delta as writeFloat encoded it.
 		/// </summary>
 		public override Parameter writeDiff(BinaryWriter writer_, Parameter prmPrev_, Parameter prmPrevErr_) {
 			ParameterFloat prmDiff = null;
@@ -68,9 +68,8 @@ namespace rallavio.aip
 				// from 2 to 4 bytes
 				double fdErr = writeFloat(writer_, fdDiff);
 
-				// update prev to actual
-				// err_val=orig_val+err where err=diff-diff
-				prmDiff = new ParameterFloat { Type = this.Type, Value = Value + fdErr };
+				// the decoder adds the encoded delta to its own previous value
+				prmDiff = new ParameterFloat { Type = this.Type, Value = ((ParameterFloat)prmPrevErr_).Value + fdErr };
 			}
 
 			return prmDiff;
@@ -117,9 +116,8 @@ namespace rallavio.aip
 					fdRelErr = Math.Abs((fdDecoded - Math.Abs(fdDiff_)) / fdDiff_);
 				}
 
-				// For a zero delta the relative error divides 0 by 0 and gives NaN. NaN fails both
-				// the band test and the 0.001 check below, so the float fallback stays out of it
-				// and the 0x20 form writes fixed 0.
+				// For a zero delta the relative error divides 0 by 0 and gives NaN. Every band runs
+				// for it, and the last one writes fixed 0 in four bytes.
 				if (fdRelErr > 0.001 || fdDiff_ <= 0.000001)
 				{
 					// xxx-xxxxx = 0.0000001 - 0.000001
@@ -177,7 +175,7 @@ namespace rallavio.aip
 				// The 0x10 head bit carries the sign, so only the magnitude goes into uiFixed.
 				// fdDecoded gets the sign back here so the caller sees the value the reader will
 				// rebuild.
-				if (fdRelErr <= 0.001)
+				if (fdRelErr <= 0.001 || fdDiff_ == 0)
 				{
 					// it's ok, 0.001 value - 1 from 1000 error
 					// write compressed value	

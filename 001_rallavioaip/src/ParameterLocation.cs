@@ -33,12 +33,16 @@ namespace rallavio.aip
       double  dLatDiff    = Latitude  - ((ParameterLocation)prmPrev_).Latitude,
               dLongDiff   = Longitude - ((ParameterLocation)prmPrev_).Longitude;
 
-      if (dLatDiff != 0 && dLongDiff != 0)
+      if (dLatDiff != 0 || dLongDiff != 0)
       {
         res = new ParameterLocation { Type = Type };
 
         dLatDiff  = Latitude  - ((ParameterLocation)prmPrevErr_).Latitude;
         dLongDiff = Longitude - ((ParameterLocation)prmPrevErr_).Longitude;
+
+        // in readDiff's order; the result is what the decoder rebuilds
+        res.Latitude  = ((ParameterLocation)prmPrevErr_).Latitude  + ParameterFloat.writeFloat(writer_, dLatDiff);
+        res.Longitude = ((ParameterLocation)prmPrevErr_).Longitude + ParameterFloat.writeFloat(writer_, dLongDiff);
       }
 
       return res;
@@ -85,7 +89,7 @@ namespace rallavio.aip
     {
       fdDistance_ = R * acos(sin(fdLat1_) * sin(fdLat2_) + cos(fdLat1_) * cos(fdLat2_) * cos(fdLon1_ - fdLon2_));
       double d1   = ln(tan(fdLat2_ / 2.0 + Math.PI / 4.0) / tan(fdLat1_ / 2.0 + Math.PI / 4.0)), 
-             dLon = abs(fdLon1_ - fdLon2_);
+             dLon = fdLon2_ - fdLon1_;
       fdBearing_  = atan2(dLon, d1);
     }
 

@@ -284,10 +284,10 @@ namespace rallavio.aip
                                 ParameterType typParameter_ = (ParameterType)stream.readPacked(ms_);
                                 Parameter prmParameter_ = Parameter.createInstance(typParameter_);
 
-                                // An unknown type is skipped without reading its body, so any
-                                // following bytes are read from the wrong position.
+                                // A body carries no length, so an unknown type ends the list: the
+                                // bodies after it cannot be found.
                                 if (prmParameter_ == null)
-                                    continue;
+                                    break;
 
                                 prmParameter_.read(reader_);
 
@@ -314,10 +314,11 @@ namespace rallavio.aip
         }
 
         /// <summary>
-        /// Parameters and DpuStatus are copied into new objects; TTL, IsGenerated and the message
-        /// ID are not copied, and bCopyMessageID_ is not used here.
+        /// Parameters and DpuStatus are copied into new objects; the message ID only with
+        /// bCopyMessageID_.
         /// </summary>
-        public Signal(Signal signal_, bool bCopyMessageID_=false)
+        public Signal(Signal signal_, bool bCopyMessageID_=false) :
+            base(bCopyMessageID_ ? signal_.ID : (MessageID)Guid.NewGuid())
         {
             SignalID = signal_.SignalID;
             Type = signal_.Type;
@@ -329,6 +330,8 @@ namespace rallavio.aip
             IsFilteredByTTL = signal_.IsFilteredByTTL;
             TimeReceived = signal_.TimeReceived;
             DelayedUntil = signal_.DelayedUntil;
+            TTL = signal_.TTL;
+            IsGenerated = signal_.IsGenerated;
             DpuStatus = signal_.DpuStatus == null ? null : new SignalStatus(signal_.DpuStatus);
             // Reading signal_.Parameters creates an empty map on the source if it had none.
             _dicParameters = signal_.Parameters.ToDictionary(p => p.Key, p => p.Value.clone());

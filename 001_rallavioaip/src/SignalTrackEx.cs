@@ -95,6 +95,8 @@ namespace rallavio.aip
         public void reset(Signal signal_)
         {
             Signals.Clear();
+            _nSignalCode = null;
+            _lSignalID = null;
             using (MemoryStream ms = new MemoryStream())
             using (BinaryWriter ws = new BinaryWriter(ms))
             {

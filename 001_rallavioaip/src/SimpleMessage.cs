@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO.Compression;
 
@@ -38,6 +39,7 @@ namespace rallavio.aip
       set
       {
         _content = value;
+        _data = null;
       }
     }
 
@@ -70,6 +72,33 @@ namespace rallavio.aip
      
     private object _content;
     private byte[] _data;
-    static readonly BinaryFormatter _serializer = new BinaryFormatter();
+    static readonly BinaryFormatter _serializer = new BinaryFormatter { Binder = new ContentBinder() };
+
+    /// <summary>
+    /// Content comes from other hosts: only plain values, generic collections and the project's own
+    /// types are built from it.
+    /// </summary>
+    sealed class ContentBinder : SerializationBinder
+    {
+      public override Type BindToType(string sAssembly_, string sType_)
+      {
+        var type = Type.GetType(sType_ + ", " + sAssembly_);
+        if (type == null || !isAllowed(type))
+          throw new SerializationException("Type not allowed in a message: " + sType_);
+        return type;
+      }
+
+      static bool isAllowed(Type type_)
+      {
+        if (type_.IsArray)
+          return isAllowed(type_.GetElementType());
+        if (type_.IsGenericType && (type_.Namespace == "System.Collections.Generic" || type_.GetGenericTypeDefinition() == typeof(Nullable<>)))
+          return type_.GetGenericArguments().All(isAllowed);
+        var sAssembly = type_.Assembly.GetName().Name;
+        return type_.IsPrimitive || type_.IsEnum || _arcValueTypes.Contains(type_) || sAssembly == "aip" || sAssembly.StartsWith("rallavio");
+      }
+
+      static readonly Type[] _arcValueTypes = { typeof(string), typeof(decimal), typeof(DateTime), typeof(TimeSpan), typeof(Guid), typeof(Version), typeof(System.Net.IPAddress) };
+    }
   }
 }
