@@ -55,6 +55,30 @@ public class UtilsNetThreadTests
         Assert.True(again.Wait(10000));
         client.disconnect().Wait();
         listener.Stop();
+        Assert.Equal(0, client.send(new byte[] { 1 }, 0, 1).Result);
+        Assert.Equal(0, new SerialPortAutoClient().send(new byte[] { 1 }, 0, 1).Result);
+    }
+
+    [Fact]
+    public void TCPAutoClientFailsOverAndKeepsOneLineToMain()
+    {
+        var backup = new TcpListener(IPAddress.Loopback, 17212);
+        backup.Start();
+        var client = new TCPAutoClient { Addr = IPAddress.Loopback, Port = 17211, AddrBackup = IPAddress.Loopback, PortBackup = 17212, Strategy = TCPAutoClient.BackupStrategy.Failover };
+        client.connect().Wait();
+        Assert.True(backup.AcceptTcpClientAsync().Wait(10000));
+        client.disconnect().Wait();
+        backup.Stop();
+
+        var main = new TcpListener(IPAddress.Loopback, 17213);
+        main.Start();
+        client = new TCPAutoClient { Addr = IPAddress.Loopback, Port = 17213, AddrBackup = IPAddress.Loopback, PortBackup = 17214, Strategy = TCPAutoClient.BackupStrategy.Backup };
+        client.connect().Wait();
+        var line = main.AcceptTcpClient();
+        Thread.Sleep(3500);
+        Assert.False(main.Pending());
+        client.disconnect().Wait();
+        main.Stop();
     }
 
     [Fact]
@@ -86,7 +110,14 @@ public class UtilsNetThreadTests
             Assert.Equal("2", inB.Dequeue(10000)?.Attribute("n").Value);
             outB.Enqueue(new XElement("pong", "текст"));
             Assert.Equal("текст", inA.Dequeue(10000)?.Value);
-            a.Dispose(); b.Dispose();
+            b.Dispose();
+            if (!ex)
+            {
+                // the peer's close is reported once, as a null
+                Assert.True(inA.wait(5000));
+                Assert.Null(inA.Dequeue());
+            }
+            a.Dispose();
             listener.Stop();
         }
     }
@@ -146,6 +177,40 @@ public class UtilsNetThreadTests
     {
         public List<object> Seen = new List<object>();
         protected override void processSignal(object objSignal_) { Seen.Add(objSignal_); }
+        protected override bool processException(Exception e_) { return true; }
+    }
+
+    class SignallingThread : SmartThread
+    {
+        public volatile bool Done, DoneAtStop;
+        protected override void processStart() { signal(() => { }); }
+        protected override void processStop() { DoneAtStop = Done; }
+        protected override bool processException(Exception e_) { return true; }
+    }
+
+    [Fact]
+    public void ThreadsSurviveFailuresRestartsAndStops()
+    {
+        var smart = new SignallingThread();
+        Assert.True(smart.start().Wait(5000));
+        smart.signal(() => { throw new InvalidOperationException(); }).Wait(5000);
+        Assert.Equal(0, smart.QueueLength);
+        smart.signal(() => { Thread.Sleep(500); smart.Done = true; });
+        smart.signal(() => { });
+        Thread.Sleep(100);
+        Assert.True(smart.stop().Wait(5000));
+        Assert.True(smart.DoneAtStop);
+
+        var thread = new RecordingThread();
+        thread.start().Wait();
+        Assert.True(Task.Run(() => thread.execute(() => { throw new InvalidOperationException(); })).Wait(5000));
+        thread.stop().Wait();
+        thread.start().Wait();
+        thread.signal("again");
+        thread.execute(() => { });
+        Assert.Equal(new object[] { "again" }, thread.Seen);
+        thread.abort();
+        Assert.True(thread.stop().Wait(5000));
     }
 
     [Fact]

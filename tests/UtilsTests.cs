@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -62,8 +63,29 @@ public class UtilsTests
         Assert.Equal("строка", ms.readString());
         Assert.Equal(time, ms.readDateTime());
         Assert.Equal(guid, ms.readGuid());
+        var trickle = new Trickle();
+        trickle.write(guid);
+        trickle.Position = 0;
+        Assert.Equal(guid, trickle.readGuid());
         var back = ms.readDataTable();
         Assert.Equal("один", back.Rows[0]["s"]);
+
+        // an empty object cell writes nothing; a Guid comes whole from a stream that gives a byte a read
+        var mixed = new DataTable("m");
+        mixed.Columns.Add("o", typeof(object));
+        mixed.Columns.Add("n", typeof(int));
+        mixed.Rows.Add(DBNull.Value, 5);
+        ms = new MemoryStream();
+        ms.write(mixed);
+        ms.write(new[] { new SqlParameter("@d", SqlDbType.Decimal) { Value = 7 }, new SqlParameter("@f", SqlDbType.Float) { Value = 2 } });
+        ms.Position = 0;
+        Assert.Equal(5, ms.readDataTable().Rows[0]["n"]);
+        Assert.Equal(new object[] { 7, 2 }, ms.readSqlParameters().Select(p => p.Value).ToArray());
+    }
+
+    class Trickle : MemoryStream
+    {
+        public override int Read(byte[] buffer, int offset, int count) { return base.Read(buffer, offset, Math.Min(count, 1)); }
     }
 
     [Fact]
@@ -100,5 +122,12 @@ public class UtilsTests
         Assert.Equal(new[] { "a", "b" }, root.Children.ToArray());
         a.remove();
         Assert.Equal(new[] { "b" }, root.Children.ToArray());
+
+        var c = root.add("c");
+        c.add("c1");
+        c.add("c2");
+        Assert.Same(root, c.addSibling("d").Parent);
+        c.remove();
+        Assert.Equal(new[] { "b", "d", "c1", "c2" }, root.Children.ToArray());
     }
 }

@@ -378,8 +378,8 @@ namespace rallavio {
     /// <param name="stream_">поток данных</param>
     /// <returns>считанное значение</returns>
     public static Guid readGuid(this Stream stream_) {
-      byte[] bytes = new byte[16];
-      stream_.Read(bytes, 0, bytes.Length);
+      // A network stream may give fewer bytes a read, so all 16 are gathered.
+      byte[] bytes = readBytesChunked(stream_, 16);
       return new Guid(bytes);
     }
 
@@ -421,7 +421,7 @@ namespace rallavio {
           // learn it from the schema. DBNull cells write nothing.
           if(data_.Columns[cellNum++].DataType != typeof(object))
             stream_.write(cell);
-          else
+          else if(!(cell is DBNull))
             stream_.writeObject(cell);
         }
       }
@@ -618,13 +618,13 @@ namespace rallavio {
         case SqlDbType.Decimal:
         case SqlDbType.Money:
         case SqlDbType.SmallMoney:
-          stream_.write((decimal)prm_.Value);
+          stream_.write(Convert.ToDecimal(prm_.Value));
           break;
         case SqlDbType.Float:
-          stream_.write((double)prm_.Value);
+          stream_.write(Convert.ToDouble(prm_.Value));
           break;
         case SqlDbType.Real:
-          stream_.write((float)prm_.Value);
+          stream_.write(Convert.ToSingle(prm_.Value));
           break;
         case SqlDbType.UniqueIdentifier:
           stream_.write((Guid)prm_.Value);
@@ -778,7 +778,7 @@ namespace rallavio {
         stream_.write((string)obj_);
       else if(objType == typeof(TimeSpan))
         stream_.write((TimeSpan)obj_);
-      else if(objType == typeof(XNode))
+      else if(typeof(XNode).IsAssignableFrom(objType))
         stream_.write((XNode)obj_);
       else 
         throw new NotSupportedException();

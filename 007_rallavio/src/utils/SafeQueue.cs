@@ -186,9 +186,9 @@ namespace rallavio.utils
             bool b = false;
             b = _queue.TryDequeue(out item);
 
-            // The event is reset whenever the queue looks empty, so a concurrent Enqueue could set
-            // it just before this reset.
-            if (_queue.Count == 0) _evtNotEmpty.Reset();
+            // The event is reset whenever the queue looks empty; an Enqueue that set it just before
+            // the reset is seen by the second look.
+            if (_queue.Count == 0) { _evtNotEmpty.Reset(); if (_queue.Count > 0) _evtNotEmpty.Set(); }
             if (b)
             {
                 var w = WhenDequeued;
@@ -213,7 +213,7 @@ namespace rallavio.utils
                 // Another consumer may take the item after the wait succeeds, so TryDequeue can
                 // still fail here.
                 bool b = _queue.TryDequeue(out item);
-                if (_queue.Count == 0) _evtNotEmpty.Reset();
+                if (_queue.Count == 0) { _evtNotEmpty.Reset(); if (_queue.Count > 0) _evtNotEmpty.Set(); }
                 if (b)
                 {
                     w = WhenDequeued;

@@ -115,8 +115,7 @@ namespace rallavio.utils
                     {
                         try
                         {
-                            // When there is no stream, nBytes_ becomes 0 but evt is never set, so
-                            // the waiting task does not finish.
+                            // When there is no stream, nBytes_ becomes 0 at once.
                             if (_stream != null) _stream.BeginWrite(arbtData_, nOffset_, nBytes_,
                                 a => _thread.signal(ar =>
                                     {
@@ -126,7 +125,7 @@ namespace rallavio.utils
                                         catch { nBytes_ = 0; }
                                         evt.Set();
                                     }, a), null);
-                            else nBytes_ = 0;
+                            else { nBytes_ = 0; evt.Set(); }
                         }
                         catch
                         {
@@ -138,6 +137,7 @@ namespace rallavio.utils
                         }
                     });
 
+                evt.WaitOne();
                 return nBytes_;
             });
         }

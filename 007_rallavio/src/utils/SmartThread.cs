@@ -54,7 +54,8 @@ namespace rallavio.utils
 				if ( _cancel != null )
 				{
 					// Cancel makes queued continuations skip, so signals pending at stop are
-					// dropped, not run.
+					// dropped, not run; being lazy, the last one ends only after the signal
+					// that is running.
 					_cancel.Cancel();
 					return Task.Factory.StartNew( () =>
 					{
@@ -84,9 +85,10 @@ namespace rallavio.utils
 									throw;
 							}
 							// Cleared after processStop, so IsRunning turns false and signal
-							// becomes a no-op.
+							// becomes a no-op; the signals dropped by the stop leave the queue.
 							_taskMain = null;
 							_cancel = null;
+							_queueLength = 0;
 						} );
 				}
 				else
@@ -137,7 +139,6 @@ namespace rallavio.utils
 								try
 								{
 									res = signal_( arg_ );
-									afterExecuted();
 								}
 								catch ( Exception e )
 								{
@@ -148,8 +149,12 @@ namespace rallavio.utils
 										throw;
 									}
 								}
+								finally
+								{
+									afterExecuted();
+								}
 								return res;
-							}, _cancel.Token, TaskContinuationOptions.PreferFairness, TaskScheduler.Default );
+							}, _cancel.Token, TaskContinuationOptions.PreferFairness | TaskContinuationOptions.LazyCancellation, TaskScheduler.Default );
 					}
 					// Returns the new continuation, typed here.
 					return _taskMain as Task<TRes>;
@@ -157,9 +162,9 @@ namespace rallavio.utils
 			}
 			finally
 			{
-				// Runs even when the thread is stopped, so the queue count grows without a
-				// matching decrement.
-				afterSignaled();
+				// Only a queued signal is counted.
+				if ( IsRunning )
+					afterSignaled();
 			}
 		}
 
@@ -184,7 +189,6 @@ namespace rallavio.utils
 								try
 								{
 									res = signal_();
-									afterExecuted();
 								}
 								catch ( Exception e )
 								{
@@ -193,15 +197,20 @@ namespace rallavio.utils
 										throw;
 									}
 								}
+								finally
+								{
+									afterExecuted();
+								}
 								return res;
-							}, _cancel.Token, TaskContinuationOptions.PreferFairness, TaskScheduler.Default );
+							}, _cancel.Token, TaskContinuationOptions.PreferFairness | TaskContinuationOptions.LazyCancellation, TaskScheduler.Default );
 					}
 					return _taskMain as Task<TRes>;
 				}
 			}
 			finally
 			{
-				afterSignaled();
+				if ( IsRunning )
+					afterSignaled();
 			}
 		}
 
@@ -225,7 +234,6 @@ namespace rallavio.utils
 								try
 								{
 									signal_( arg_ );
-									afterExecuted();
 								}
 								catch ( Exception e )
 								{
@@ -234,7 +242,11 @@ namespace rallavio.utils
 										throw;
 									}
 								}
-							}, _cancel.Token, TaskContinuationOptions.PreferFairness, TaskScheduler.Default );
+								finally
+								{
+									afterExecuted();
+								}
+							}, _cancel.Token, TaskContinuationOptions.PreferFairness | TaskContinuationOptions.LazyCancellation, TaskScheduler.Default );
 					}
 					// Returns the last task in the chain, which is the new continuation when one
 					// was added.
@@ -243,7 +255,8 @@ namespace rallavio.utils
 			}
 			finally
 			{
-				afterSignaled();
+				if ( IsRunning )
+					afterSignaled();
 			}
 		}
 
@@ -265,7 +278,6 @@ namespace rallavio.utils
 								try
 								{
 									signal_();
-									afterExecuted();
 								}
 								catch ( Exception e )
 								{
@@ -274,14 +286,19 @@ namespace rallavio.utils
 										throw;
 									}
 								}
-							}, _cancel.Token, TaskContinuationOptions.PreferFairness, TaskScheduler.Default );
+								finally
+								{
+									afterExecuted();
+								}
+							}, _cancel.Token, TaskContinuationOptions.PreferFairness | TaskContinuationOptions.LazyCancellation, TaskScheduler.Default );
 					}
 					return _taskMain;
 				}
 			}
 			finally
 			{
-				afterSignaled();
+				if ( IsRunning )
+					afterSignaled();
 			}
 		}
 
@@ -386,6 +403,7 @@ namespace rallavio.utils
 		/// </summary>
 		private void doStart()
 		{
+			Task taskStart = null;
 			lock ( this )
 			{
 				if ( _cancel == null )
@@ -405,10 +423,11 @@ namespace rallavio.utils
 									throw;
 							}
 						}, _cancel.Token );
-					// Held under the lock until processStart is done, so signals queue after it.
-					_taskMain.Wait();
+					taskStart = _taskMain;
 				}
 			}
+			// Waited outside the lock, so processStart may signal too; signals queue after it.
+			taskStart?.Wait();
 		}
 
 		/// <summary>

@@ -282,8 +282,7 @@ namespace rallavio.utils
 			// Each send is chained after the previous one, so writes leave in call order.
 			return _taskSend = _taskSend.ContinueWith( (t ) =>
 			{
-				// Never waited on below, so the returned count is read when the write is queued,
-				// not after EndWrite.
+				// Waited on below, so the returned count is read after EndWrite or the failure.
 				var evt = new System.Threading.AutoResetEvent(false);
 				_thread.signal( () => 
 				{
@@ -291,7 +290,10 @@ namespace rallavio.utils
 					{
 						// With no stream the send reports 0 bytes instead of throwing.
 						if ( _stream == null )
+						{
 							nBytes_ = 0;
+							evt.Set();
+						}
 						else
 							_stream.BeginWrite( arbtData_, nOffset_, nBytes_, 
 								(a) => _thread.signal( (ar) => 
@@ -321,6 +323,7 @@ namespace rallavio.utils
 						throw;
 					}
 				} );
+				evt.WaitOne();
 				return nBytes_;
 			} );
 		}
@@ -334,7 +337,14 @@ namespace rallavio.utils
 		/// </summary>
 		private void onRead( IAsyncResult ar_ )
 		{
-			// The stream may have been dropped by a disconnect that ran before this completion.
+			// The stream may have been dropped by a disconnect, or replaced, before this completion:
+			// a read of an old stream ends with it.
+			var stream = ar_.AsyncState as NetworkStream;
+			if ( stream != _stream && _stream != null )
+			{
+				try { stream.EndRead( ar_ ); } catch { }
+				return;
+			}
 			Int32 nRead = _stream == null
 				? 0
 				: _stream.EndRead( ar_ );
@@ -362,7 +372,7 @@ namespace rallavio.utils
 					_arbtData = new Byte[0];
 
 				// продолжаем принимать данные
-				_stream.BeginRead( _arbtBuffer, 0, _arbtBuffer.Length, (ar) => _thread.signal( (a) => onRead( a ), ar ), null );
+				_stream.BeginRead( _arbtBuffer, 0, _arbtBuffer.Length, (ar) => _thread.signal( (a) => onRead( a ), ar ), _stream );
 			}
 		}
 
@@ -415,18 +425,20 @@ namespace rallavio.utils
 					_client = new TcpClient();
 					IPAddress addrConnectTo = null;
 					Int32 nPortConnectTo = 0;
-					// On the first attempt and after a backup session the main address is used;
-					// the backup address only when the last connection went to main and a backup
-					// is set up.
+					// On the first attempt and after a backup attempt the main address is used;
+					// the backup address only when the last attempt went to main and a backup is
+					// set up, so a failed connect tries the other address next.
 					if ( _bIsBackup == true || AddrBackup == null || PortBackup == 0 )
 					{
 						addrConnectTo = Addr;
 						nPortConnectTo = Port;
+						_bIsBackup = false;
 					}
 					else
 					{
 						addrConnectTo = AddrBackup;
 						nPortConnectTo = PortBackup;
+						_bIsBackup = true;
 					}
 					_client.BeginConnect( addrConnectTo, nPortConnectTo,
 						(ar) => _thread.signal( (r) => onConnect( r ), ar ), null );
@@ -439,6 +451,7 @@ namespace rallavio.utils
 				&& Strategy == BackupStrategy.Backup
 				&& AddrBackup != null
 				&& PortBackup != 0
+				&& _bIsBackup
 				&& _clientRestore == null )
 			{
 				// With the Backup strategy a second client keeps trying the main address while
@@ -487,7 +500,13 @@ namespace rallavio.utils
 			try
 			{
 				_clientRestore.EndConnect( ar_ );
-				if ( _clientRestore.Connected )
+				// A disconnect while the restore was pending keeps the client down.
+				if ( Status == ConnectionStatus.Disconnected )
+				{
+					_clientRestore.Close();
+					_clientRestore = null;
+				}
+				else if ( _clientRestore.Connected )
 				{
 					Status = ConnectionStatus.Connected;
 					// switch back (from Backup)
@@ -504,6 +523,7 @@ namespace rallavio.utils
 					// The restore client becomes the main one; the old connection is closed first
 					// so only one stream is read.
 					_client = _clientRestore;
+					_clientRestore = null;
 					_bIsBackup = false;
 					initTcpClient();
 				}
@@ -529,7 +549,7 @@ namespace rallavio.utils
 			_stream = _client.GetStream();
 			// Запустить получение (чтение) сетевых данных
 			_stream.BeginRead( _arbtBuffer, 0, _arbtBuffer.Length,
-				(ar) => _thread.signal( (a) => onRead( a ), ar ), null );
+				(ar) => _thread.signal( (a) => onRead( a ), ar ), _stream );
 		}
 	}
 }

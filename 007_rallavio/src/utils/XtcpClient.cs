@@ -82,11 +82,15 @@ namespace rallavio.utils
 			try
 			{
 				nCount = _stream.EndRead(ar_);
+				// Zero bytes: the peer closed the line, reported like a failed read.
+				if (nCount == 0) _queIn.Enqueue(null);
 			}
 			catch (Exception)
 			{
 				_queIn.Enqueue(null);
 			}
+			// After a close or a failure no new read is started.
+			if (nCount == 0) return;
 
 			// цикл по элементам передаваемым с пакетом
 			_arbtStream = _arbtStream.append(_arbtBuffer, nCount);

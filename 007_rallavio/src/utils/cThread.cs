@@ -105,6 +105,9 @@ namespace rallavio.utils
         {
           if ( !Thread.IsAlive )
           {
+            // A thread that has run once cannot start again: a new one takes its place.
+            if ( Thread.ThreadState != ThreadState.Unstarted )
+              _thread = new Thread( threadProc ) { Name = _thread.Name };
             _dtAlarm = DateTime.MinValue; // будильника нет
             _evtQuit.Reset();       // сброс события останова
             _evtRunning.Reset();       // сброс события запуска
@@ -140,6 +143,8 @@ namespace rallavio.utils
 				_thread.Abort();
 				_thread.Join();
 				_evtRunning.Reset();
+				// The aborted worker never reached its end, where quit is set.
+				_evtQuit.Set();
 			}
     }
 
@@ -168,8 +173,14 @@ namespace rallavio.utils
         var evt = new System.Threading.EventWaitHandle( false, System.Threading.EventResetMode.ManualReset );
         signal( () =>
           {
-            action_.Invoke();
-            evt.Set();
+            try
+            {
+              action_.Invoke();
+            }
+            finally
+            {
+              evt.Set();
+            }
           } );
         evt.WaitOne();
 			}

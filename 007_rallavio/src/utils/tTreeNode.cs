@@ -174,6 +174,7 @@ namespace rallavio.utils
 			}
 			node.NextSibling = node_;
 			node_.PrevSibling = node;
+			node_.Parent = Parent;
 		}
 
 		/// <summary>
@@ -181,8 +182,10 @@ namespace rallavio.utils
 		/// </summary>
 		public void remove()
 		{
-			// Children are moved up to the grandparent by Parent only; they are not linked into
-			// its child list.
+			// Children are moved up to the grandparent: after this node is unlinked, their chain is
+			// appended to its child list.
+			var parent = Parent;
+			var child = Child;
 			for ( tTreeNode<T> ch = Child; ch != null; ch = ch.NextSibling )
 			{
 				ch.Parent = Parent;
@@ -201,6 +204,8 @@ namespace rallavio.utils
 			NextSibling = null;
 			PrevSibling = null;
 			Parent = null;
+			if ( parent != null && child != null )
+				parent.add( child );
 		}
 
 		/// <summary>
