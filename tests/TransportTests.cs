@@ -70,6 +70,40 @@ public class TransportTests
         Assert.ThrowsAny<SocketException>(() => new TcpClient().Connect(IPAddress.Parse("127.0.0.3"), port));
         a.stop();
     }
+
+    [Fact]
+    public void BusFramesAfterStrayBytesAndOnItsOwnLines()
+    {
+        const int port = 17160;
+        byte plain = (byte)MessageType.Plain;
+        var b = new Channel(new IPEndPoint(IPAddress.Parse("127.0.0.3"), port));
+        b.start();
+        b.addHost(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port));
+        using (var peer = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
+        {
+            peer.Connect(IPAddress.Parse("127.0.0.3"), port);
+            var frames = new byte[] { 0xFF, 0, 0, 0, 0, 3, plain, 5, 0, 0, 0, 0, 0, 2, plain, 9 };
+            peer.GetStream().Write(frames, 0, frames.Length);
+            Assert.Equal(new byte[] { 5, 0 }, waitFor(b.Received)?.Data);
+            Assert.Equal(new byte[] { 9 }, waitFor(b.Received)?.Data);
+        }
+        b.stop();
+
+        // a host that answers on the line this channel opened to it
+        var host = new TcpListener(IPAddress.Parse("127.0.0.5"), port + 1);
+        host.Start();
+        var a = new Channel(new IPEndPoint(IPAddress.Parse("127.0.0.4"), port + 1));
+        a.start();
+        a.addHost(new IPEndPoint(IPAddress.Parse("127.0.0.5"), port + 1));
+        using (var line = host.AcceptTcpClient())
+        {
+            var reply = new byte[] { 0, 0, 0, 0, 2, plain, 7 };
+            line.GetStream().Write(reply, 0, reply.Length);
+            Assert.Equal(new byte[] { 7 }, waitFor(a.Received)?.Data);
+        }
+        a.stop();
+        host.Stop();
+    }
 }
 
 public class ListLog : ILogger

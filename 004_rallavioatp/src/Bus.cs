@@ -206,9 +206,9 @@ namespace rallavio.atp
                                 if (a.Status == TaskStatus.RanToCompletion)
                                 {
                                     line = new Line(client);
+                                    _dicOut[n] = line;
                                     line.WhenClosed += onLineOutClosed;
                                     line.WhenReceived += onDataReceived;
-                                    _dicOut[n] = line;
                                 }
                             }, _cancelActivity.Token);
                         list.Add(t);
@@ -231,9 +231,9 @@ namespace rallavio.atp
         private int onDataReceived(Line sender_, byte[] arbt_, int nOffset_, int nBytes_)
         {
             int nProcessed = 0;
-            // Data is framed only for lines registered as incoming. For any other sender nothing
-            // is consumed, and the returned 0 stops the caller's parse loop.
-            if (_dicIn.ContainsKey(sender_.HostAddress))
+            // Data is framed for this bus's incoming and outgoing lines. For any other sender
+            // nothing is consumed, and the returned 0 stops the caller's parse loop.
+            if (_dicIn.ContainsKey(sender_.HostAddress) || _dicOut.Values.Contains(sender_))
             {
                 // A frame is a 0 marker byte, then a 4-byte big-endian length, then a type byte,
                 // then data. The length counts the type byte plus the data.
@@ -262,9 +262,9 @@ namespace rallavio.atp
                                 Data = nMsgLength > 0 ? arbt_.mid(nIndex + 6, nMsgLength - 1) : new byte[0]
                             };
                         WhenMessageReceived?.Invoke(this, msg);
-                        // This count is measured from the marker, so any bytes before the marker
-                        // are not included. In the example above it returns 8.
-                        nProcessed = nMsgLength + 5;
+                        // This count includes any bytes before the marker. In the example above,
+                        // with the marker first, it returns 8.
+                        nProcessed = (nIndex - nOffset_) + nMsgLength + 5;
                     }
                     else
                     {
@@ -304,13 +304,12 @@ namespace rallavio.atp
         /// <param name="exc_"></param>
         private void onLineOutClosed(Line sender_, Exception exc_)
         {
-            // An outgoing line is handled only when its host address also appears in the incoming
-            // dictionary.
-            if (_dicIn.ContainsKey(sender_.HostAddress))
+            // The slot is found by the line itself; slots still waiting for a line hold null.
+            var p = _dicOut.FirstOrDefault(_ => _.Value == sender_);
+            if (p.Value != null)
             {
                 Log?.log($"[ATP] Bus.onLineOutClosed({sender_.HostAddress}) {exc_}");
 
-                var p = _dicOut.FirstOrDefault(_ => _.Value.HostAddress == sender_.HostAddress);
                 Line s = p.Value;
                 // The priority key is kept with a null value, so the maintenance cycle will
                 // reconnect this slot.

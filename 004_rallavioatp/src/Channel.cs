@@ -378,7 +378,7 @@ namespace rallavio.atp
                         nResultOffset += nLen_;
                     }
                     // This checks that the last whole integer received equals its own index.
-                    Debug.Assert(arnResult[(nResultOffset / 4) - 1] == ((nResultOffset / 4) - 1));
+                    Debug.Assert(nResultOffset < 4 || arnResult[(nResultOffset / 4) - 1] == ((nResultOffset / 4) - 1));
                     return nLen_;
                 };
                 while (nTotalBytesSent < arbt.Length)

@@ -206,7 +206,18 @@ namespace rallavio.atp
                 if ((stream != null) && !cancel.IsCancellationRequested)
                 {
                     byte[] arbt = new byte[_cnBufLen];
-                    int n = await stream.ReadAsync(arbt, 0, arbt.Length, cancel.Token);
+                    int n;
+                    try
+                    {
+                        n = await stream.ReadAsync(arbt, 0, arbt.Length, cancel.Token);
+                    }
+                    catch (Exception exc)
+                    {
+                        // A failed read closes the connection, unless a close caused it.
+                        if (!cancel.IsCancellationRequested)
+                            doClose(exc);
+                        return;
+                    }
                     if ((n > 0) && !cancel.IsCancellationRequested)
                     {
                         Interlocked.Add(ref counterRead, n);
@@ -232,6 +243,9 @@ namespace rallavio.atp
                         // but that processing runs in order on that thread.
                         task = doRead();
                     }
+                    // Zero bytes: the remote side closed the connection.
+                    else if (n == 0)
+                        doClose();
                 }
             }
         }
@@ -242,6 +256,9 @@ namespace rallavio.atp
         /// <param name="exc_">Исключение - описание причины закрытия</param>
         private void doClose(Exception exc_ = null)
         {
+            // Closed once: a failing send or read after close raises nothing more.
+            if (_cancel.IsCancellationRequested)
+                return;
             watch.Stop();
             // Cancelling stops the read loop and the rate logger. WhenClosed is raised even if
             // Close throws.

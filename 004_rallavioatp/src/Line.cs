@@ -120,8 +120,8 @@ namespace rallavio.atp
         }
         /// <summary>
         /// Each completed read starts the next one, so one read is outstanding at a time; a
-        /// cancellation ends the chain, and a zero-byte read (the remote side closed) closes the
-        /// line, so that its bus connects again.
+        /// cancellation ends the chain, and a zero-byte read (the remote side closed) or a failed
+        /// read closes the line, so that its bus connects again.
         /// </summary>
         private async Task doRead()
         {
@@ -133,7 +133,18 @@ namespace rallavio.atp
                 // A new buffer for each read, because handleRead keeps using it after the next
                 // read has started.
                 Byte[] arbt = new Byte[_cnBufLen];
-                Int32 n = await stream.ReadAsync(arbt, 0, arbt.Length, cancel.Token);
+                Int32 n;
+                try
+                {
+                    n = await stream.ReadAsync(arbt, 0, arbt.Length, cancel.Token);
+                }
+                catch (Exception e)
+                {
+                    // A failed read closes the line, unless a close caused it.
+                    if (!cancel.IsCancellationRequested)
+                        doClose(e);
+                    return;
+                }
                 if (n > 0 && !cancel.IsCancellationRequested)
                 {
                     Interlocked.Add(ref counterRead, n);
@@ -178,6 +189,9 @@ namespace rallavio.atp
 
         private void doClose(Exception exc_ = null)
         {
+            // Closed once: a failing send or read after close raises nothing more.
+            if (_cancel.IsCancellationRequested)
+                return;
             watch.Stop();
             // Cancel first so the loops and pending reads see the shutdown before the socket goes
             // away.
