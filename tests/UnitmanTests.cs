@@ -95,6 +95,11 @@ public class UnitmanTests
         Assert.Equal(IPAddress.Loopback, back.Links[0].Address);
         Assert.Equal(new UnitID { Class = InfoClass.Unitman, Type = 4 }, back.Links[0].Target);
         Assert.Equal("127.0.0.1", back.ResourceParameters["Network[eth0]:UnitIP"]);
+
+        // a file not yet given a version
+        var file = new UnitFileInfo { Name = "new.dll" };
+        new XmlSerializer(typeof(UnitFileInfo)).Serialize(new StringWriter(), file);
+        Assert.Equal(0, file.CompareTo(new UnitFileInfo { Name = "new.dll" }));
     }
 
     [Fact]

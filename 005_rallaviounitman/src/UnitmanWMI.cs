@@ -129,8 +129,8 @@ namespace rallavio.unitman
         {
             UnitInfo copy = base.clone();
             // The config goes across as text, so the copy re-parses its own element instead of
-            // sharing one.
-            copy.ConfigStr = this.Config == null ? null : this.Config.ToString();
+            // sharing one; text that does not parse is copied as it is.
+            copy.ConfigStr = this.Config == null ? this.ConfigStr : this.Config.ToString();
             base.cloneList(this.Files, copy.Files);
             base.cloneList(this.Links, copy.Links);
             base.cloneList(this.Resources, copy.Resources);
@@ -153,8 +153,7 @@ namespace rallavio.unitman
         [XmlAttribute]
         public string VersionStr
         {
-            // Throws when FileVersion is null; unlike UnitInfo, there is no null guard.
-            get { return this.FileVersion.ToString(); }
+            get { return this.FileVersion == null ? null : this.FileVersion.ToString(); }
             set { this.FileVersion = Version.Parse(value); }
         }
 
