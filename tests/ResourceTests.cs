@@ -51,7 +51,7 @@ public class ResourceTests
             var up = NetworkInterface.GetAllNetworkInterfaces().Where(n => n.OperationalStatus == OperationalStatus.Up && n.NetworkInterfaceType != NetworkInterfaceType.Loopback).ToList();
             Assert.Equal(up.Select(n => n.Description), nets.Select(n => n.Instance));
             foreach (var net in nets)
-                Assert.Equal(up.Single(n => n.Description == net.Instance).GetIPProperties().UnicastAddresses.Select(a => a.Address.ToString()).Where(a => !a.Contains("::") && !a.Contains("%")), (string[])net.Parameters[1].Value);
+                Assert.Equal(up.Single(n => n.Description == net.Instance).GetIPProperties().UnicastAddresses.Select(a => a.Address.ToString()).Where(a => !a.Contains(":")), (string[])net.Parameters[1].Value);
 
             // nothing for what the machine does not have
             Assert.Empty(get(request(Resources.Software, ResourceParameters.ServiceName)));

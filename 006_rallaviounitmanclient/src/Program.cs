@@ -111,7 +111,11 @@ namespace rallavio.unitman.client
                 }
             }
             else
+            {
                 ServiceBase.Run(new ServiceBase[] { new Service { CanPauseAndContinue = false, CanHandlePowerEvent = false, CanHandleSessionChangeEvent = false, CanShutdown = false } });
+                // The stop has been reported: the process exits so no background tasks are left running.
+                Environment.Exit(0);
+            }
         }
 
         private static void onUnhandledException(object sender, UnhandledExceptionEventArgs e)

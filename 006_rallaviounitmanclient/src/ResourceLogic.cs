@@ -337,7 +337,10 @@ namespace rallavio.unitman.client
                                 case ResourceParameters.CpuCoreLoadPercent:
                                     // This is the average over the window of up to 60 one-second
                                     // samples, and 0 before the first sample arrives.
-                                    par.Value = _dicCPUs[instance].Count == 0 ? 0f : (_dicCPUs[instance].Sum(c => c)) / _dicCPUs[instance].Count;
+                                    lock (_cpuLocker)
+                                    {
+                                        par.Value = _dicCPUs[instance].Count == 0 ? 0f : (_dicCPUs[instance].Sum(c => c)) / _dicCPUs[instance].Count;
+                                    }
                                     break;
                                 case ResourceParameters.CpuProcName:
                                     par.Value = instance;
@@ -486,7 +489,7 @@ namespace rallavio.unitman.client
                                       (UInt64)GetWMIValue(source_, ResourceParameters.Listen);
                             break;
                         case ResourceParameters.CpuCoreFrequencyActualGHz:
-                                p.Value = Convert.ToDouble(GetWMIValue(source_, ResourceParameters.CpuCoreFrequencyActual)) * 800.0 / Convert.ToDouble(GetWMIValue(source_, ResourceParameters.CpuMaxClockSpeed));
+                                p.Value = Convert.ToDouble(GetWMIValue(source_, ResourceParameters.CpuCoreFrequencyActual)) / 1000.0;
                             break;
                         case ResourceParameters.FsAvailablePercent:
                             p.Value = 100 - Convert.ToDouble(GetWMIValue(source_, ResourceParameters.FreeSpace)) * 100.0 / Convert.ToDouble(GetWMIValue(source_, ResourceParameters.Size));
@@ -494,7 +497,7 @@ namespace rallavio.unitman.client
                         case ResourceParameters.IPv4Address:
                             p.Value = GetWMIValue(source_, p.Name);
                             if (p.Value is string[])
-                                p.Value = ((string[])p.Value).Where(s => !s.Contains("::")).ToArray();
+                                p.Value = ((string[])p.Value).Where(s => !s.Contains(":")).ToArray();
                             break;
                         case ResourceParameters.AppCpu:
                             lock (_cpuLocker)

@@ -51,8 +51,6 @@ namespace rallavio.unitman.client
             Program.Log("service stopped");
             Program.FinishApplication();
             AppDomain.CurrentDomain.UnhandledException -= onUnhandledException;
-            // Exits the process so no background tasks are left running after the stop.
-            Environment.Exit(0);
         }
     }
 }

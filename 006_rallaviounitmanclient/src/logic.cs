@@ -73,6 +73,10 @@ namespace rallavio.unitman.client
       // Инициализация токена остановки
       _token = new CancellationTokenSource();
 
+      // Monitoring that ended with the old token starts again with the new one.
+      if (UnitsMonitoringStarted)
+        Task.Factory.StartNew(() => signal(Monitoring), TaskCreationOptions.PreferFairness);
+
       // Удаление устаревших файлов
       foreach (var unitFolder in GetUnitFolders(default(RallavioAssemblyTypes)))
       {
@@ -118,45 +122,53 @@ namespace rallavio.unitman.client
         return;
       }
       _stopping = true;
-
-      _token.Cancel();
-
-      // Установка состояния модулям
-      UnitsInfo.ForEach(u => { if (u.State != UnitStates.Error) u.State = UnitStates.Unloaded; });
-
-      // Отправка состояния
-      Program.Unit.SendServer(UnitmanMessages.UnitsState, UnitsInfo);
-
-      // Остановка модулей
-      if (LoadedUnits.Count > 0)
+      try
       {
-        Program.Log("остановка модулей");
+        _token.Cancel();
 
-        // Units are stopped in parallel with a 60 second limit. If the limit wins, the process
-        // restarts and _stopping stays set, so no later stop runs on a half-stopped set.
-        if (Task.WaitAny(
-              Task.WhenAll(
-                LoadedUnits.Values.Select(u =>
-                {
-                  // A unit whose stop throws still takes part as an already completed task, so one
-                  // failure cannot block WhenAll.
-                  Task stop = Task.FromResult<Object>(null);
+        // Установка состояния модулям
+        UnitsInfo.ForEach(u => { if (u.State != UnitStates.Error) u.State = UnitStates.Unloaded; });
 
-                  try
-                  {
-                    stop = u.stop();
-                  }
-                  catch (Exception exc)
-                  {
-                    Program.CatchException(exc, String.Format("*****ОШИБКА***** при остановке модуля {0}: ", UnitsInfo.FirstOrDefault(ui => ui.GUID == (Guid)u.ID)?.Name));
-                  }
+        // Отправка состояния
+        Program.Unit.SendServer(UnitmanMessages.UnitsState, UnitsInfo);
 
-                  return stop;
-                }).ToArray()), Task.Delay(60000)) != 0)
+        // Остановка модулей
+        if (LoadedUnits.Count > 0)
         {
-          Program.Restart();
-          return;
+          Program.Log("остановка модулей");
+
+          // Units are stopped in parallel with a 60 second limit. If the limit wins, the process
+          // restarts and _stopping stays set, so no later stop runs on a half-stopped set.
+          if (Task.WaitAny(
+                Task.WhenAll(
+                  LoadedUnits.Values.Select(u =>
+                  {
+                    // A unit whose stop throws still takes part as an already completed task, so one
+                    // failure cannot block WhenAll.
+                    Task stop = Task.FromResult<Object>(null);
+
+                    try
+                    {
+                      stop = u.stop();
+                    }
+                    catch (Exception exc)
+                    {
+                      Program.CatchException(exc, String.Format("*****ОШИБКА***** при остановке модуля {0}: ", UnitsInfo.FirstOrDefault(ui => ui.GUID == (Guid)u.ID)?.Name));
+                    }
+
+                    return stop;
+                  }).ToArray()), Task.Delay(60000)) != 0)
+          {
+            Program.Restart();
+            return;
+          }
         }
+      }
+      catch
+      {
+        // A stop that failed part way leaves the next stop free to run.
+        _stopping = false;
+        throw;
       }
       _stopping = false;
     }
@@ -618,7 +630,7 @@ namespace rallavio.unitman.client
       resp.Target = new UnitID { Class = InfoClass.Unitman, Type = 4 };
 
       // The reply goes at once on failure, on a missing or wrong id, or when the unit is already
-      // running. Otherwise it waits in AwaitingDynamicUnits. Add throws if a reply is already
+      // running. Otherwise it waits in AwaitingDynamicUnits, where it replaces a reply already
       // waiting for the same id.
       if (!msg_.Success || msg_.Id == null || !(msg_.Id is UnitID) || UnitsInfo.Any(u => (UnitID)u.GUID == (UnitID)msg_.Id && u.State == UnitStates.Started))
       {
@@ -626,7 +638,7 @@ namespace rallavio.unitman.client
       }
       else if (msg_.Id != null && msg_.Id is UnitID)
       {
-        AwaitingDynamicUnits.Add((UnitID)msg_.Id, resp);
+        AwaitingDynamicUnits[(UnitID)msg_.Id] = resp;
       }
     }
 
