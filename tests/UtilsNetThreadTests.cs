@@ -171,6 +171,32 @@ public class UtilsNetThreadTests
         cLog.BasePath = null;
         cDFLog.BasePath = null;
         Directory.Delete(dir, true);
+
+        // a day file that cannot be written fails the log task instead of leaving it waiting
+        File.WriteAllText(dir, "");
+        cDFLog.BasePath = dir;
+        var unwritable = new cDFLog("x");
+        cDFLog.BasePath = null;
+        Assert.Throws<AggregateException>(() => unwritable.log("lost").Wait(10000));
+        File.Delete(dir);
+    }
+
+    [Fact]
+    public void ProcessEndsWithAWorkerRunning()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "rallavio-bt-" + Guid.NewGuid());
+        Directory.CreateDirectory(dir);
+        foreach (var assembly in new[] { typeof(ext).Assembly, typeof(BackThread).Assembly })
+            File.Copy(assembly.Location, Path.Combine(dir, Path.GetFileName(assembly.Location)));
+        var build = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(
+            new System.CodeDom.Compiler.CompilerParameters(new[] { Path.Combine(dir, "rallavio.utils.dll"), "System.Core.dll" }, Path.Combine(dir, "bt.exe")) { GenerateExecutable = true },
+            "class P { static void Main() { new rallavio.utils.BackThread().start().Wait(); } }");
+        Assert.Empty(build.Errors);
+        var run = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{Path.Combine(dir, "bt.exe")}\"") { UseShellExecute = false });
+        var ended = run.WaitForExit(15000);
+        if (!ended) run.Kill();
+        Assert.True(ended);
+        Directory.Delete(dir, true);
     }
 
     class RecordingThread : cThread
@@ -234,6 +260,15 @@ public class UtilsNetThreadTests
         Assert.False(late.Wait(300));
         Assert.Equal(new[] { 0, 1, 2, 3, 4 }, order);
 
+        // a failed action fails its task; the worker starts again after it stopped
+        Assert.True(back.start().Wait(5000));
+        var failed = back.signal(() => { throw new InvalidOperationException(); });
+        Assert.Throws<AggregateException>(() => failed.Wait(5000));
+        Assert.True(back.stop().Wait(5000));
+        Assert.True(back.start().Wait(5000));
+        Assert.True(back.signal(() => order.Add(5)).Wait(5000));
+        back.stop().Wait();
+
         var thread = new RecordingThread();
         thread.start().Wait();
         thread.signal("a");
@@ -262,6 +297,17 @@ public class UtilsNetThreadTests
         Assert.False(wait.Wait(300));
         Assert.True(wait.Wait(3000));
         Assert.Same(soon, wait.Result);
+
+        // two items due at the same time both expire; one due in a month is waited for
+        var same = DateTime.UtcNow.AddMilliseconds(100);
+        queue = new ExpirationQueue<Expiring>();
+        queue.add(new Expiring { ExpirationTime = same });
+        queue.add(new Expiring { ExpirationTime = same });
+        queue.remove(queue.waitForExpiring().Result);
+        Assert.NotNull(queue.waitForExpiring().Result);
+        queue = new ExpirationQueue<Expiring>();
+        queue.add(new Expiring { ExpirationTime = DateTime.UtcNow.AddDays(30) });
+        Assert.False(queue.waitForExpiring().Wait(200));
     }
 
     [Fact]

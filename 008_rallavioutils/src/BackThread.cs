@@ -10,9 +10,8 @@ using System.Threading;
 namespace rallavio.utils
 {
     /// <summary>
-    /// Runs queued actions one at a time, in enqueue order, on a single dedicated thread. The
-    /// Thread object is created once in the constructor, so start() can launch it only once; after
-    /// it stops, a second start() fails in Thread.Start.
+    /// Runs queued actions one at a time, in enqueue order, on a single dedicated background thread.
+    /// After it stops, start() runs a new Thread object.
     /// </summary>
     public class BackThread : IDisposable
     {
@@ -66,7 +65,7 @@ namespace rallavio.utils
         #region Constructor/Destructor
         public BackThread()
         {
-            _thread = new Thread(thread);
+            _thread = new Thread(thread) { IsBackground = true };
         }
         protected virtual void Dispose(bool bDisposing_)
         {
@@ -112,8 +111,8 @@ namespace rallavio.utils
                     catch (Exception exc)
                     {
                         ExceptionEventArgs args = new ExceptionEventArgs(exc);
-                        // When the failed action came from signal(), its task is never completed,
-                        // so callers awaiting it keep waiting.
+                        // When the failed action came from signal(), its task has already failed
+                        // with the same exception.
                         WhenExceptionThrown?.Invoke(this, args);
                         if (args.StopThread)
                             _cancel.Cancel();
@@ -182,6 +181,8 @@ namespace rallavio.utils
                 _bFinishing = false;
 
                 _taskCompleted = new TaskCompletionSource<int>();
+                if (_thread.ThreadState != ThreadState.Unstarted)
+                    _thread = new Thread(thread) { IsBackground = true };
                 _thread.Start();
 
                 // WhenStarted is queued like any other job, so it runs after actions that were
@@ -228,11 +229,7 @@ namespace rallavio.utils
         {
             TaskCompletionSource<int> task = new TaskCompletionSource<int>();
             if (!_bFinishing)
-                _queActions.Enqueue(() =>
-                {
-                    action_();
-                    task.TrySetResult(0);
-                });
+                _queActions.Enqueue(job(task, () => { action_(); return 0; }));
             return task.Task;
         }
 
@@ -240,11 +237,7 @@ namespace rallavio.utils
         {
             TaskCompletionSource<int> task = new TaskCompletionSource<int>();
             if (!_bFinishing)
-                _queActions.Enqueue(() =>
-                {
-                    action_(arg_);
-                    task.TrySetResult(0);
-                });
+                _queActions.Enqueue(job(task, () => { action_(arg_); return 0; }));
             return task.Task;
         }
 
@@ -252,7 +245,7 @@ namespace rallavio.utils
         {
             TaskCompletionSource<TRes> task = new TaskCompletionSource<TRes>();
             if (!_bFinishing)
-                _queActions.Enqueue(() => task.TrySetResult(action_()));
+                _queActions.Enqueue(job(task, action_));
             return task.Task;
         }
 
@@ -260,7 +253,7 @@ namespace rallavio.utils
         {
             TaskCompletionSource<TRes> task = new TaskCompletionSource<TRes>();
             if (!_bFinishing)
-                _queActions.Enqueue(() => task.TrySetResult(action_(arg_)));
+                _queActions.Enqueue(job(task, () => action_(arg_)));
             return task.Task;
         }
 
@@ -274,11 +267,7 @@ namespace rallavio.utils
             Task.Delay(timeDelay_, _cancel.Token).ContinueWith(t =>
             {
                 if (!t.IsCanceled && !_bFinishing)
-                    _queActions.Enqueue(() =>
-                    {
-                        action_();
-                        task.TrySetResult(0);
-                    });
+                    _queActions.Enqueue(job(task, () => { action_(); return 0; }));
             });
             return task.Task;
         }
@@ -289,11 +278,7 @@ namespace rallavio.utils
             Task.Delay(timeDelay_, _cancel.Token).ContinueWith(t =>
             {
                 if (!t.IsCanceled && !_bFinishing)
-                    _queActions.Enqueue(() =>
-                    {
-                        action_(arg_);
-                        task.TrySetResult(0);
-                    });
+                    _queActions.Enqueue(job(task, () => { action_(arg_); return 0; }));
             });
             return task.Task;
         }
@@ -304,7 +289,7 @@ namespace rallavio.utils
             Task.Delay(timeDelay_, _cancel.Token).ContinueWith(t =>
             {
                 if (!t.IsCanceled && !_bFinishing)
-                    _queActions.Enqueue(() => task.TrySetResult(action_()));
+                    _queActions.Enqueue(job(task, action_));
             });
             return task.Task;
         }
@@ -315,10 +300,23 @@ namespace rallavio.utils
             Task.Delay(timeDelay_, _cancel.Token).ContinueWith(t =>
             {
                 if (!t.IsCanceled && !_bFinishing)
-                    _queActions.Enqueue(() => task.TrySetResult(action_(arg_)));
+                    _queActions.Enqueue(job(task, () => action_(arg_)));
             });
             return task.Task;
         }
         #endregion
+
+        /// <summary>
+        /// A queued job: the task gets the action's result, or fails with its exception, which then
+        /// goes on to WhenExceptionThrown.
+        /// </summary>
+        static Action job<TRes>(TaskCompletionSource<TRes> task_, Func<TRes> action_)
+        {
+            return () =>
+            {
+                try { task_.TrySetResult(action_()); }
+                catch (Exception exc) { task_.TrySetException(exc); throw; }
+            };
+        }
     }
 }

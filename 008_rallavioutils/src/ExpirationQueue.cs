@@ -10,8 +10,7 @@ namespace rallavio.utils
 {
     /// <summary>
     /// Tracks items by their expiration time so callers can wait for the earliest one to expire.
-    /// The time is used as a dictionary key, so two items with the same ExpirationTime overwrite
-    /// each other in _dicItems.
+    /// The wait goes by _dicTimes, which holds every item, also two with the same ExpirationTime.
     /// </summary>
     public class ExpirationQueue<T> where T : class,ExpirationQueue<T>.IExpiringItem
     {
@@ -71,8 +70,8 @@ namespace rallavio.utils
             DateTime dt;
             if (_dicTimes.TryRemove(item_,out dt))
             {
-                T t2;
-                _dicItems.TryRemove(dt, out t2);
+                // Only this item's entry: another item may hold the same time.
+                ((System.Collections.Generic.ICollection<System.Collections.Generic.KeyValuePair<DateTime, T>>)_dicItems).Remove(new System.Collections.Generic.KeyValuePair<DateTime, T>(dt, item_));
 
                 lock (_lockNext)
                     bRenew = _dtNext == dt;
@@ -89,26 +88,27 @@ namespace rallavio.utils
         public Task<T> waitForExpiring()
         {
             T item = default(T);
-            var kvp = _dicItems.OrderBy(p => p.Key).Take(1).ToArray();
+            var kvp = _dicTimes.OrderBy(p => p.Value).Take(1).ToArray();
             Task<T> task;
 
             if (kvp.Length == 1)
             {
-                item = kvp[0].Value;
+                item = kvp[0].Key;
 
                 DateTime dtNow = DateTime.UtcNow;
-                DateTime dt = kvp[0].Key;
+                DateTime dt = kvp[0].Value;
                 if (dt > dtNow)
                 {
                     lock (_lockNext)
                         _dtNext = dt;
 
                     var cancel = _cancel.Token;
-                    task = Task.Delay(dt.Subtract(dtNow),cancel).ContinueWith(t =>
+                    // Task.Delay takes at most int.MaxValue ms (about 24.8 days); a later time waits again.
+                    task = Task.Delay(TimeSpan.FromMilliseconds(Math.Min(dt.Subtract(dtNow).TotalMilliseconds, int.MaxValue)),cancel).ContinueWith(t =>
                     {
                         // On cancellation, the wait starts over against the current earliest item;
                         // blocking on .Result here holds a pool thread until that wait ends.
-                        return !cancel.IsCancellationRequested ? item : waitForExpiring().Result;
+                        return !cancel.IsCancellationRequested && DateTime.UtcNow >= dt ? item : waitForExpiring().Result;
                     });
                 }
                 else

@@ -338,11 +338,12 @@ namespace rallavio.utils {
       if (_tcpListener == ar_.AsyncState)
       {
         Client client = null;
+        TcpClient tcp = null;
         try
         {
           // The next accept is started right after this one completes so that filtering or setup
           // of this client does not hold up further connections.
-          var tcp = _tcpListener.EndAcceptTcpClient(ar_);
+          tcp = _tcpListener.EndAcceptTcpClient(ar_);
 
           // Сразу-же принимаем следующий входящий звонок
           _tcpListener.BeginAcceptTcpClient(ar => _thread.signal(onTcpClientAccept, ar), _tcpListener);
@@ -377,7 +378,8 @@ namespace rallavio.utils {
           client.Logic = new TClient() { Client = client };
           log("подключился клиент: {0}", client.Address);
         }
-        catch (Exception exc) { log(exc); stop(); client = null; }
+        // A failed accept stops the server; a client whose setup failed is dropped alone.
+        catch (Exception exc) { log(exc); if (tcp == null) stop(); else { _lstClients.Remove(client); tcp.Close(); } client = null; }
         // Ожидаем данные от клиента
         if(client != null)
         {

@@ -131,12 +131,13 @@ namespace rallavio.utils
                 using (StreamWriter wr = File.AppendText(FilePath))
                     list.ForEach(e => wr.WriteLine(e.Text));
 
-                // When the file write fails, the catch below skips this line, so those entries'
-                // tasks never complete.
                 list.ForEach(e => e.Event.SetResult(null));
             }
-            catch (Exception)
-            { }
+            catch (Exception exc)
+            {
+                // A failed write fails the entries' tasks, so no caller waits for lines never written.
+                entries_.ToList().ForEach(e => e.Event.TrySetException(exc));
+            }
         }
 
         /// <summary>
@@ -146,12 +147,13 @@ namespace rallavio.utils
         private async void triggerBatch()
         {
             // A zero timeout means only one pending trigger exists at a time. Calls made during
-            // its one-second delay add entries but do not schedule another flush.
+            // its one-second delay add entries but do not schedule another flush; released before
+            // the flush, a call made after it schedules its own.
             if (await _semTrigger.WaitAsync(0))
             {
                 await Task.Delay(1000);
-                _bEntries.TriggerBatch();
                 _semTrigger.Release();
+                _bEntries.TriggerBatch();
             }
         }
         #endregion
