@@ -79,6 +79,7 @@ public class TransportTests
         var b = new Channel(new IPEndPoint(IPAddress.Parse("127.0.0.3"), port));
         b.start();
         b.addHost(new IPEndPoint(IPAddress.Parse("127.0.0.2"), port));
+        Thread.Sleep(1000);     // the channel listens and knows the host
         using (var peer = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
         {
             peer.Connect(IPAddress.Parse("127.0.0.3"), port);

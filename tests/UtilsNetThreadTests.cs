@@ -79,6 +79,21 @@ public class UtilsNetThreadTests
         Assert.False(main.Pending());
         client.disconnect().Wait();
         main.Stop();
+
+        // on backup while main is down; back to main when it is up, each time
+        backup = new TcpListener(IPAddress.Loopback, 17214);
+        backup.Start();
+        client.connect().Wait();
+        Assert.True(backup.AcceptTcpClientAsync().Wait(10000));
+        main.Start();
+        var restored = main.AcceptTcpClientAsync();
+        Assert.True(restored.Wait(10000));
+        restored.Result.Close();
+        Assert.True(backup.AcceptTcpClientAsync().Wait(10000));
+        Assert.True(main.AcceptTcpClientAsync().Wait(10000));
+        client.disconnect().Wait();
+        main.Stop();
+        backup.Stop();
     }
 
     [Fact]
