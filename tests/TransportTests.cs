@@ -83,6 +83,7 @@ public class TransportTests
         using (var peer = new TcpClient(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 0)))
         {
             peer.Connect(IPAddress.Parse("127.0.0.3"), port);
+            Thread.Sleep(500);  // a line reads from its start: the bus takes its data once subscribed
             var frames = new byte[] { 0xFF, 0, 0, 0, 0, 3, plain, 5, 0, 0, 0, 0, 0, 2, plain, 9 };
             peer.GetStream().Write(frames, 0, frames.Length);
             Assert.Equal(new byte[] { 5, 0 }, waitFor(b.Received)?.Data);
@@ -98,6 +99,7 @@ public class TransportTests
         a.addHost(new IPEndPoint(IPAddress.Parse("127.0.0.5"), port + 1));
         using (var line = host.AcceptTcpClient())
         {
+            Thread.Sleep(500);
             var reply = new byte[] { 0, 0, 0, 0, 2, plain, 7 };
             line.GetStream().Write(reply, 0, reply.Length);
             Assert.Equal(new byte[] { 7 }, waitFor(a.Received)?.Data);
