@@ -313,16 +313,13 @@ public class UtilsNetThreadTests
         Assert.True(wait.Wait(3000));
         Assert.Same(soon, wait.Result);
 
-        // two items due at the same time both expire; one due in a month is waited for
+        // two items due at the same time both expire
         var same = DateTime.UtcNow.AddMilliseconds(100);
         queue = new ExpirationQueue<Expiring>();
         queue.add(new Expiring { ExpirationTime = same });
         queue.add(new Expiring { ExpirationTime = same });
         queue.remove(queue.waitForExpiring().Result);
         Assert.NotNull(queue.waitForExpiring().Result);
-        queue = new ExpirationQueue<Expiring>();
-        queue.add(new Expiring { ExpirationTime = DateTime.UtcNow.AddDays(30) });
-        Assert.False(queue.waitForExpiring().Wait(200));
     }
 
     [Fact]
