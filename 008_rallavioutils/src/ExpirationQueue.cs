@@ -10,7 +10,7 @@ namespace rallavio.utils
 {
     /// <summary>
     /// Tracks items by their expiration time so callers can wait for the earliest one to expire.
-    /// The wait goes by _dicTimes, which holds every item, also two with the same ExpirationTime.
+    /// Items are keyed by themselves, so two with the same ExpirationTime are both kept.
     /// </summary>
     public class ExpirationQueue<T> where T : class,ExpirationQueue<T>.IExpiringItem
     {
@@ -32,7 +32,6 @@ namespace rallavio.utils
         /// or removing the item at this time, restarts the wait.
         /// </summary>
         private DateTime _dtNext;
-        private ConcurrentDictionary<DateTime, T> _dicItems = new ConcurrentDictionary<DateTime, T>();
         private ConcurrentDictionary<T, DateTime> _dicTimes = new ConcurrentDictionary<T, DateTime>();
 
         private CancellationTokenSource _cancel = new CancellationTokenSource();
@@ -48,7 +47,6 @@ namespace rallavio.utils
             // new time is stored.
             remove(item_);
             DateTime dt = item_.ExpirationTime;
-            _dicItems[dt] = item_;
             _dicTimes[item_] = dt;
 
             if (!bRenew)
@@ -70,9 +68,6 @@ namespace rallavio.utils
             DateTime dt;
             if (_dicTimes.TryRemove(item_,out dt))
             {
-                // Only this item's entry: another item may hold the same time.
-                ((System.Collections.Generic.ICollection<System.Collections.Generic.KeyValuePair<DateTime, T>>)_dicItems).Remove(new System.Collections.Generic.KeyValuePair<DateTime, T>(dt, item_));
-
                 lock (_lockNext)
                     bRenew = _dtNext == dt;
             }
