@@ -149,8 +149,7 @@ namespace rallavio {
       bool   bNegative = lValue_ < 0;
       // Zigzag-like layout: the magnitude is shifted left with the sign in bit 0, so small
       // negatives stay short. For example, -3 becomes 7 and 3 becomes 6.
-      var    tempVal = (ulong)( ( bNegative ? -lValue_ : lValue_ ) << 1 | ( bNegative ? 1 : 0 ) );
-      writePacked( stream_, tempVal );
+      writePacked( stream_, (ulong)( ( bNegative ? -lValue_ : lValue_ ) << 1 | ( bNegative ? 1 : 0 ) ) );
     }
 
     /// <summary>
@@ -489,7 +488,7 @@ namespace rallavio {
       var   dataSet = new DataSet();
 
       // число таблиц в набоае данных
-      var   tablesCount = (ulong)stream_.readPacked();
+      var   tablesCount = stream_.readPacked();
 
       while(tablesCount-- != 0)
         dataSet.Tables.Add(stream_.readDataTable());

@@ -61,9 +61,9 @@ namespace rallavio.utils
                     WaitHandle.WaitAny(new WaitHandle[] { cancel_.Value.WaitHandle, WaitHandle }, time_)==1;
         }
 
-        public bool wait(int nMilliseonds_, bool bExitContext_)
+        public bool wait(int nMilliseconds_, bool bExitContext_)
         {
-            return WaitHandle.WaitOne(nMilliseonds_, bExitContext_);
+            return WaitHandle.WaitOne(nMilliseconds_, bExitContext_);
         }
 
         public bool wait(TimeSpan time_, bool bExitContext_)
@@ -183,8 +183,7 @@ namespace rallavio.utils
         public T Dequeue()
         {
             T item = default(T);
-            bool b = false;
-            b = _queue.TryDequeue(out item);
+            bool b = _queue.TryDequeue(out item);
 
             // The event is reset whenever the queue looks empty; an Enqueue that set it just before
             // the reset is seen by the second look.

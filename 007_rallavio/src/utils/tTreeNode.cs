@@ -378,7 +378,7 @@ namespace rallavio.utils
 			var clone = d4.cloneBranch();
 			foreach ( var node in clone )
 			{
-				Debug.WriteLine( "T9c Node: {0}", node.Value );
+				Debug.WriteLine( "Clone Node: {0}", node.Value );
 			}
 		}
 		#region Implementation class IntBox
