@@ -25,7 +25,6 @@ namespace rallavio.utils
         #endregion
 
         #region Attributes
-        private static readonly DateTime _dtcDefault = default(DateTime);
 
         /// <summary>
         /// The time currently being waited on by waitForExpiring. Adding an item earlier than this,
@@ -49,9 +48,8 @@ namespace rallavio.utils
             DateTime dt = item_.ExpirationTime;
             _dicTimes[item_] = dt;
 
-            if (!bRenew)
-                lock (_lockNext)
-                    bRenew = _dtNext > dt;
+            lock (_lockNext)
+                bRenew = _dtNext > dt;
 
             // When an item reports a changed expiration time, it is re-added under its new time.
             item_.WhenExpirationChanged += onExpirationChanged;

@@ -204,7 +204,7 @@ namespace rallavio.utils {
     {
       if(_lstFilters != null)
       {
-        _lstFilters.RemoveAll(f => f.ToString().Equals(sFilter_.ToString()));
+        _lstFilters.RemoveAll(f => f.ToString().Equals(sFilter_));
         updateClientList();
       }
     }
@@ -403,31 +403,31 @@ namespace rallavio.utils {
       {
         try
         {
-          var c_input = client.Stream.EndRead(ar_);
+          var nBytes = client.Stream.EndRead(ar_);
           // A read of zero bytes means the remote side closed the connection, so the client is
           // disconnected instead of reading again.
-          if (c_input > 0)
+          if (nBytes > 0)
           {
             // Bytes from earlier reads that process could not yet consume stay in Data, so a
             // message split across reads is handed over whole once the rest arrives.
-            client.Data = client.Data.append(client.Buffer, c_input);
-            if (_bTrace) { log("получено {0} байт от клиента {1}", c_input, client.Address); }
+            client.Data = client.Data.append(client.Buffer, nBytes);
+            if (_bTrace) { log("получено {0} байт от клиента {1}", nBytes, client.Address); }
 
             // Отправляем полученные данные на обработку в логику клиента
-            UInt32 uProceeded = 0, uNow = 0;
+            UInt32 uProcessed = 0, uNow = 0;
             do
             {
               // process receives the whole accumulated buffer with the offset of the first
               // unconsumed byte; the loop repeats until it returns 0, so several complete messages
               // in one read are all handled. For example, Data of 10 bytes with process returning
-              // 4, then 4, then 0 leaves uProceeded at 8.
-              uNow = client.Logic.process(client.Data, uProceeded, (UInt32)client.Data.Length - uProceeded);
-              uProceeded += uNow;
+              // 4, then 4, then 0 leaves uProcessed at 8.
+              uNow = client.Logic.process(client.Data, uProcessed, (UInt32)client.Data.Length - uProcessed);
+              uProcessed += uNow;
               if (_bTrace && uNow != 0) { log("обработано {0} байт от клиента {1}", uNow, client.Address); }
             } while (uNow != 0);
 
             // Оставляем только необработанные данные
-            if(uProceeded != 0) client.Data = client.Data.mid((int)uProceeded);
+            if(uProcessed != 0) client.Data = client.Data.mid((int)uProcessed);
 
             // Ожидаем следующую порцию данных
             client.Stream.BeginRead(client.Buffer, 0, client.Buffer.Length, ar => _thread.signal(onRead, ar), client);

@@ -53,7 +53,7 @@ namespace rallavio.utils
         /// Non-greedy: entries wait at the source until a full batch of 1024 forms or TriggerBatch
         /// is called.
         /// </summary>
-        private BatchBlock<Entry> _bEntries = new BatchBlock<Entry>(1024, new GroupingDataflowBlockOptions { Greedy = false });
+        private BatchBlock<Entry> _bbEntries = new BatchBlock<Entry>(1024, new GroupingDataflowBlockOptions { Greedy = false });
         private SemaphoreSlim _semTrigger = new SemaphoreSlim(1, 1);
         #endregion
         #region Constructors
@@ -64,29 +64,29 @@ namespace rallavio.utils
             // exist.
             _sPath = BasePath == null ? Environment.CurrentDirectory : BasePath;
             _abFlush = new ActionBlock<Entry[]>(doFlush);
-            _bEntries.LinkTo(_abFlush);
+            _bbEntries.LinkTo(_abFlush);
         }
 
         #endregion
         #region Methods
         public Task log(string sFormat_, params object[] arParams_)
         {
-            string sPrefix = string.Format(sFormat_, arParams_);
+            string sEntry = string.Format(sFormat_, arParams_);
             if (ShowMilliseconds)
-                sPrefix = $"{System.DateTime.Now.ToString("HH:mm:ss.fff")}\t{sPrefix}";
+                sEntry = $"{System.DateTime.Now.ToString("HH:mm:ss.fff")}\t{sEntry}";
             else
-                sPrefix = $"{System.DateTime.Now:T}\t{sPrefix}";
+                sEntry = $"{System.DateTime.Now:T}\t{sEntry}";
             if (DumpToOutput)
-                System.Diagnostics.Debug.WriteLine(sPrefix);
+                System.Diagnostics.Debug.WriteLine(sEntry);
 
             var task = new TaskCompletionSource<object>();
             try
             {
                 // The send is not awaited; the entry is only offered to the batch block, and the
                 // batch trigger takes it from there.
-                _bEntries.SendAsync(new Entry { Text = sPrefix, Event = task });
+                _bbEntries.SendAsync(new Entry { Text = sEntry, Event = task });
                 triggerBatch();
-                OnLog?.Invoke(sPrefix);
+                OnLog?.Invoke(sEntry);
             }
             catch (Exception) { }
             return task.Task;
@@ -105,7 +105,7 @@ namespace rallavio.utils
             var task = new TaskCompletionSource<object>();
             try
             {
-                _bEntries.SendAsync(new Entry { Text = sMessage, Event = task });
+                _bbEntries.SendAsync(new Entry { Text = sMessage, Event = task });
                 triggerBatch();
                 if(exc_ != null)
                     OnException?.Invoke(exc_);
@@ -153,7 +153,7 @@ namespace rallavio.utils
             {
                 await Task.Delay(1000);
                 _semTrigger.Release();
-                _bEntries.TriggerBatch();
+                _bbEntries.TriggerBatch();
             }
         }
         #endregion
