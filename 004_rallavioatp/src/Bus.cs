@@ -187,8 +187,7 @@ namespace rallavio.atp
                     // new connection replaces it.
                     if ((line != null) && !line.IsConnected)
                     {
-                        if (line != null)
-                            line.close();
+                        line.close();
                         line = null;
                     }
                     if (line == null)
@@ -202,11 +201,10 @@ namespace rallavio.atp
                                 // Each pass of the loop declares its own nPriority, so the
                                 // continuation stores the new line under the priority of its own
                                 // pass.
-                                var n = nPriority;
                                 if (a.Status == TaskStatus.RanToCompletion)
                                 {
                                     line = new Line(client);
-                                    _dicOut[n] = line;
+                                    _dicOut[nPriority] = line;
                                     line.WhenClosed += onLineOutClosed;
                                     line.WhenReceived += onDataReceived;
                                 }

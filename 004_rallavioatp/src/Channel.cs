@@ -248,13 +248,13 @@ namespace rallavio.atp
                         {
                             IPAddress addr = (client.Client.RemoteEndPoint as IPEndPoint).Address;
 
-                            var port = _dicBus.tryGetValue(addr);
+                            var bus = _dicBus.tryGetValue(addr);
                             // Only hosts that have a bus are accepted. Any other connection is
                             // closed at once.
-                            if (_bRunning && (port != null))
+                            if (_bRunning && (bus != null))
                             {
                                 log("[ATP] CH {0} клиент {1} подключен", _addr, addr);
-                                port.addLine(client);
+                                bus.addLine(client);
                             }
                             else
                             {
@@ -322,7 +322,6 @@ namespace rallavio.atp
         }
 
 
-        private static readonly TimeSpan _timecPeriod = TimeSpan.FromSeconds(1);
 
         /// <summary>
         /// Проверка передачи
