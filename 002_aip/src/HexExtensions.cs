@@ -9,8 +9,8 @@ static class HexExtensions
         // Two uppercase digits per byte, so { 0x0A, 0xFF } becomes "0AFF".
         StringBuilder sb = new StringBuilder(arbt_.Length * 2);
 
-        foreach (byte bt_ in arbt_)
-            sb.AppendFormat("{0:X2}", bt_);
+        foreach (byte bt in arbt_)
+            sb.AppendFormat("{0:X2}", bt);
 
         return sb.ToString();
     }
