@@ -16,9 +16,9 @@ namespace rallavio.aip
       {
         bwr.Write(msg_.GetType().AssemblyQualifiedName);
 
-        ulong flags = (msg_.Trace == null ? 0u : 1u) |
-                      (msg_.Target == null ? 0u : 2u) |
-                      (msg_.ReplyToID == null ? 0u : 4u);
+        ulong flags = (msg_.Trace == null ? 0u : _cnFlagTrace) |
+                      (msg_.Target == null ? 0u : _cnFlagTarget) |
+                      (msg_.ReplyToID == null ? 0u : _cnFlagReply);
         stream.writePacked(str, flags);
 
         // Data format:
@@ -74,7 +74,7 @@ namespace rallavio.aip
           throw new InvalidDataException("Not a message type: " + sType);
         msgRes = type.Assembly.CreateInstance(type.FullName, false, BindingFlags.Default, null, new object[] { id },null,null) as Message;
 
-        if ((flags & in_flagTrace) != 0)
+        if ((flags & _cnFlagTrace) != 0)
         {
           ulong uiTrace = stream.readPacked(str);
           msgRes.Trace = new List<UnitID>();
@@ -87,12 +87,12 @@ namespace rallavio.aip
           }
         }
 
-        if ((flags & in_flagTarget) != 0)
+        if ((flags & _cnFlagTarget) != 0)
         {
           msgRes.Target = new UnitID { GUID = new Guid(brd.ReadBytes(16)) };
         }
 
-        if ((flags & in_flagReply) != 0)
+        if ((flags & _cnFlagReply) != 0)
         {
           msgRes.ReplyToID = new MessageID { GUID = new Guid(brd.ReadBytes(16)) };
         }
@@ -104,6 +104,6 @@ namespace rallavio.aip
       return msgRes;
     }
 
-    const UInt64 in_flagTrace = 1, in_flagTarget = 2, in_flagReply = 4;
+    const UInt64 _cnFlagTrace = 1, _cnFlagTarget = 2, _cnFlagReply = 4;
   }
 }

@@ -62,8 +62,7 @@ namespace rallavio.aip
 
 			}
 
-			SqlParameter prmTable = new SqlParameter(sParamName_, table);
-			return prmTable;
+			return new SqlParameter(sParamName_, table);
 
 		}
 
