@@ -225,11 +225,11 @@ namespace rallavio.aip
 			{
 				// this value cantot be compressed effective
 				// write value as floating number with 3-decimal number precission
-				byte[] uiValue = BitConverter.GetBytes((float)fdDiff_);
+				byte[] arbtValue = BitConverter.GetBytes((float)fdDiff_);
 
 				// write 29 significant bits from 32, 
 				// the lowest 3 bits of the mantisa are dropped
-				uint uiVal32 = ((uint)uiValue[3] << 21) | ((uint)uiValue[2] << 13) | ((uint)uiValue[1] << 5) | (uint)(uiValue[0] >> 3);
+				uint uiVal32 = ((uint)arbtValue[3] << 21) | ((uint)arbtValue[2] << 13) | ((uint)arbtValue[1] << 5) | (uint)(arbtValue[0] >> 3);
 
 				// write 4 octets from alterated 32-bit unsigned
 				writer_.Write((byte)((uiVal32 >> 24) & 0xFF));
@@ -238,13 +238,13 @@ namespace rallavio.aip
 				writer_.Write((byte)(uiVal32 & 0xFF));
 
 				// Recalculate error back to floating point number again
-				uiVal32 = (uiVal32 & (uint)(0x1FFFFFFF)) << 3;
-				uiValue[3] = (byte)((uiVal32 >> 24) & 0xFF);
-				uiValue[2] = (byte)((uiVal32 >> 16) & 0xFF);
-				uiValue[1] = (byte)((uiVal32 >> 8) & 0xFF);
-				uiValue[0] = (byte)(uiVal32 & 0xFF);
+				uiVal32 = (uiVal32 & 0x1FFFFFFF) << 3;
+				arbtValue[3] = (byte)((uiVal32 >> 24) & 0xFF);
+				arbtValue[2] = (byte)((uiVal32 >> 16) & 0xFF);
+				arbtValue[1] = (byte)((uiVal32 >> 8) & 0xFF);
+				arbtValue[0] = (byte)(uiVal32 & 0xFF);
 
-				fdDecoded = BitConverter.ToSingle(uiValue, 0);
+				fdDecoded = BitConverter.ToSingle(arbtValue, 0);
 			}
 
 			return fdDecoded;
@@ -287,7 +287,7 @@ namespace rallavio.aip
 					case 0x20:
 					case 0x40:
 						// two octed encoding
-						uiPos = (uiPos << 8) | (byte)reader_.ReadByte();
+						uiPos = (uiPos << 8) | reader_.ReadByte();
 						break;
 
 					case 0x60:
@@ -295,13 +295,13 @@ namespace rallavio.aip
 					case 0xA0:
 
 						// three octed encoding
-						uiPos = (uiPos << 16) | (uint)(reader_.ReadByte() << 8) | (byte)reader_.ReadByte();
+						uiPos = (uiPos << 16) | (uint)(reader_.ReadByte() << 8) | reader_.ReadByte();
 						break;
 
 					case 0xC0:
 					case 0xE0:
 						// four octed encoding
-						uiPos = (uiPos << 24) | (uint)(reader_.ReadByte() << 16) | (uint)(reader_.ReadByte() << 8) | (byte)reader_.ReadByte();
+						uiPos = (uiPos << 24) | (uint)(reader_.ReadByte() << 16) | (uint)(reader_.ReadByte() << 8) | reader_.ReadByte();
 						break;
 				}
 
