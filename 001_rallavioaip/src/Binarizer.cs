@@ -25,36 +25,36 @@ namespace rallavio.aip
         public static void Binarize(MemoryStream ms_, Object obj_, [CallerMemberName]String caller_ = null, params String[] exceptProps)
         {
             if (obj_ == null) return;
-            var _type = obj_.GetType();
-            if (!_type.IsClass || isFramework(_type.Assembly)) throw new InvalidOperationException();
-            var _props = getProperties(_type, exceptProps.Union(new[] { caller_ }));
-            var _nullable = getNullableProperties(_props);
-            if (_nullable.Length > 0)
+            var type = obj_.GetType();
+            if (!type.IsClass || isFramework(type.Assembly)) throw new InvalidOperationException();
+            var props = getProperties(type, exceptProps.Union(new[] { caller_ }));
+            var nullable = getNullableProperties(props);
+            if (nullable.Length > 0)
             {
-                byte _v = 0x00;
-                var _m = 1;
-                foreach (var _p in _nullable)
+                byte bv = 0x00;
+                var m = 1;
+                foreach (var p in nullable)
                 {
-                    if (_m == nullMaskLength << 5) //256
+                    if (m == nullMaskLength << 5) //256
                     {
-                        ms_.WriteByte(_v);
-                        _v = 0x00;
-                        _m = 1;
+                        ms_.WriteByte(bv);
+                        bv = 0x00;
+                        m = 1;
                     }
-                    if (_p.GetValue(obj_) != null) _v |= (byte)_m;
-                    _m <<= 1;
+                    if (p.GetValue(obj_) != null) bv |= (byte)m;
+                    m <<= 1;
                 }
-                ms_.WriteByte(_v);
+                ms_.WriteByte(bv);
             }
-            foreach (var _p in _props)
+            foreach (var p in props)
             {
-                var _v = _p.GetValue(obj_);
-                if (_v != null)
+                var value = p.GetValue(obj_);
+                if (value != null)
                 {
-                    if (Nullable.GetUnderlyingType(_p.PropertyType) != null)
-                        binarize(ms_, Convert.ChangeType(_v, Nullable.GetUnderlyingType(_p.PropertyType)), Nullable.GetUnderlyingType(_p.PropertyType));
+                    if (Nullable.GetUnderlyingType(p.PropertyType) != null)
+                        binarize(ms_, Convert.ChangeType(value, Nullable.GetUnderlyingType(p.PropertyType)), Nullable.GetUnderlyingType(p.PropertyType));
                     else
-                        binarize(ms_, _v, _p.PropertyType);
+                        binarize(ms_, value, p.PropertyType);
                 }
             }
         }
@@ -174,14 +174,14 @@ namespace rallavio.aip
         }
         private static PropertyInfo[] getProperties(Type type_, IEnumerable<String> except_)
         {
-            var _lst = new System.Collections.Generic.List<PropertyInfo>();
-            var _type = type_;
-            while ((_type == type_) || (_type != null && !exceptTypes.Contains(_type)))
+            var lst = new System.Collections.Generic.List<PropertyInfo>();
+            var type = type_;
+            while ((type == type_) || (type != null && !exceptTypes.Contains(type)))
             {
-                _lst.AddRange(_type.GetProperties(BindingFlags.Public | BindingFlags.DeclaredOnly | BindingFlags.Instance));
-                _type = _type.BaseType;
+                lst.AddRange(type.GetProperties(BindingFlags.Public | BindingFlags.DeclaredOnly | BindingFlags.Instance));
+                type = type.BaseType;
             }
-            return _lst.Where(p => (p.GetMethod != null) && (p.SetMethod != null) && !except_.Contains(p.Name)).ToArray();
+            return lst.Where(p => (p.GetMethod != null) && (p.SetMethod != null) && !except_.Contains(p.Name)).ToArray();
         }
         private static bool IsListType(Type t_)
         {

@@ -214,22 +214,22 @@ namespace rallavio.aip
         {
             get
             {
-                using (var ms_ = new MemoryStream())
-                using (var ws_ = new BinaryWriter(ms_))
+                using (var ms = new MemoryStream())
+                using (var ws = new BinaryWriter(ms))
                 {
-                    stream.writePacked(ms_, _ncVersion);
+                    stream.writePacked(ms, _ncVersion);
 
-                    stream.writePacked(ms_, (ulong)CommandId);
-                    stream.writePacked(ms_, (ulong)DeviceID);
+                    stream.writePacked(ms, (ulong)CommandId);
+                    stream.writePacked(ms, (ulong)DeviceID);
 
                     // Status is written as a single byte, so its enum values must fit in 0..255.
-                    ms_.WriteByte((byte)Status);
+                    ms.WriteByte((byte)Status);
 
-                    stream.write(ms_, Time);
+                    stream.write(ms, Time);
 
-                    stream.write(ms_, Error ?? "");
+                    stream.write(ms, Error ?? "");
 
-                    return ms_.ToArray();
+                    return ms.ToArray();
                 }
             }
 

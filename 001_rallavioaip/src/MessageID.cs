@@ -29,8 +29,8 @@ namespace rallavio.aip
       {
         if (_class == InfoClass.Common)
         {
-          var buf_ = _guid.ToByteArray();
-          _class = (InfoClass)buf_[0];
+          var buf = _guid.ToByteArray();
+          _class = (InfoClass)buf[0];
         }
 
         return _class;

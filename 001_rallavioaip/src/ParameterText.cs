@@ -50,24 +50,24 @@ namespace rallavio.aip
 
         public override void write(BinaryWriter writer_)
         {
-            byte[] rgData_ = object.ReferenceEquals(Value, null) ? null : _utf8.GetBytes(Value);
+            byte[] rgData = object.ReferenceEquals(Value, null) ? null : _utf8.GetBytes(Value);
 
             // Length is stored plus one so that 0 means null and 1 means an empty string; "abc" is
             // written as 4 followed by three bytes.
-            stream.writePacked(writer_.BaseStream, rgData_ == null ? 0 : (ulong)rgData_.Length + 1);
-            if (rgData_ != null)
-                writer_.Write(rgData_);
+            stream.writePacked(writer_.BaseStream, rgData == null ? 0 : (ulong)rgData.Length + 1);
+            if (rgData != null)
+                writer_.Write(rgData);
         }
 
         public override void read(BinaryReader reader_)
         {
             // Subtracting one undoes the writer's offset; 0 yields null rather than an empty
             // string.
-            int ncBytes_ = (int)stream.readPacked(reader_.BaseStream);
+            int ncBytes = (int)stream.readPacked(reader_.BaseStream);
 
-            byte[] rgData_ = (ncBytes_ == 0) ? null : reader_.ReadBytes(ncBytes_ - 1);
+            byte[] rgData = (ncBytes == 0) ? null : reader_.ReadBytes(ncBytes - 1);
 
-            Value = (rgData_ == null) ? null : _utf8.GetString(rgData_);
+            Value = (rgData == null) ? null : _utf8.GetString(rgData);
         }
 
         public override Parameter writeDiff(BinaryWriter writer_, Parameter prmPrev_, Parameter prmErr_)
@@ -99,9 +99,9 @@ namespace rallavio.aip
         /// </summary>
         public override bool Equals(object obj)
         {
-            ParameterText ps_ = obj as ParameterText;
+            ParameterText ps = obj as ParameterText;
 
-            return ps_ != null && ps_.Value == Value;
+            return ps != null && ps.Value == Value;
         }
     }
 }

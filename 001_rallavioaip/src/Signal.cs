@@ -86,10 +86,10 @@ namespace rallavio.aip
         {
             get
             {
-                int? nRet_ = ParameterEx.getInteger(Parameters,
+                int? nRet = ParameterEx.getInteger(Parameters,
                     ParameterType.Signal_Source);
 
-                return !nRet_.HasValue ? null : new DataSource?((DataSource)nRet_.Value);
+                return !nRet.HasValue ? null : new DataSource?((DataSource)nRet.Value);
             }
             set
             {
@@ -97,9 +97,9 @@ namespace rallavio.aip
                     Parameters.Remove(ParameterType.Signal_Source);
                 else
                 {
-                    ParameterInteger prmSign_ = Parameter.createInstance(ParameterType.Signal_Source) as ParameterInteger;
-                    prmSign_.Value = (int)value;
-                    setParameter(prmSign_);
+                    ParameterInteger prmSign = Parameter.createInstance(ParameterType.Signal_Source) as ParameterInteger;
+                    prmSign.Value = (int)value;
+                    setParameter(prmSign);
                 }
             }
         }
@@ -133,23 +133,23 @@ namespace rallavio.aip
         {
             get
             {
-                using (MemoryStream ms_ = new MemoryStream())
+                using (MemoryStream ms = new MemoryStream())
                 {
-                    using (BinaryWriter writer_ = new BinaryWriter(ms_))
+                    using (BinaryWriter writer = new BinaryWriter(ms))
                     {
-                        byte[] res_ = null;
+                        byte[] res = null;
 
                         // Field order must match the Data setter exactly; only bit-flagged
                         // optional fields follow the mask, so inserting a field here without
                         // bumping the version breaks older readers.
-                        stream.writePacked(ms_, _ncVersion);            // Version
-                        stream.writePacked(ms_, (ulong)SignalID);       // SignalID
-                        stream.writePacked(ms_, (ulong)Type);           // Type
-                        stream.write(ms_, TimeReceived);                // TimeReceived
+                        stream.writePacked(ms, _ncVersion);            // Version
+                        stream.writePacked(ms, (ulong)SignalID);       // SignalID
+                        stream.writePacked(ms, (ulong)Type);           // Type
+                        stream.write(ms, TimeReceived);                // TimeReceived
                         // Each bit marks one optional field as present, e.g. DeviceID and ZoneNo
                         // set with parameters gives 1|8|16 = 25. Bits 32 and 1024 carry the two
                         // flags themselves and add no payload.
-                        ulong ulMask_ =
+                        ulong ulMask =
                             // Device ID
                             (ulong)(DeviceID != null ? 1 : 0) |
                             // PartitionNo
@@ -172,48 +172,48 @@ namespace rallavio.aip
                             (ulong)(TTL.Ticks > 0 ? 512 : 0) |
                             // IsGenerated
                             (ulong)(IsGenerated ? 1024 : 0);
-                        stream.writePacked(ms_, ulMask_);
+                        stream.writePacked(ms, ulMask);
 
                         // Write optional fields
                         if (DeviceID != null)
-                            stream.writePacked(ms_, (ulong)DeviceID.Value);
+                            stream.writePacked(ms, (ulong)DeviceID.Value);
                         // Negative values cast to ulong become large packed numbers; the reader
                         // casts back to int to restore them.
                         if (PartitionNo != null)
-                            stream.writePacked(ms_, (ulong)PartitionNo.Value);
+                            stream.writePacked(ms, (ulong)PartitionNo.Value);
                         if (ObjectID != null)
-                            stream.writePacked(ms_, (ulong)ObjectID.Value);
+                            stream.writePacked(ms, (ulong)ObjectID.Value);
                         if (ZoneNo != null)
-                            stream.writePacked(ms_, (ulong)ZoneNo.Value);
+                            stream.writePacked(ms, (ulong)ZoneNo.Value);
                         if (DelayedUntil != null)
-                            stream.write(ms_, DelayedUntil.Value);
+                            stream.write(ms, DelayedUntil.Value);
                         if (FilterID != null)
-                            stream.writePacked(ms_, (ulong)FilterID.Value);
+                            stream.writePacked(ms, (ulong)FilterID.Value);
                         if (DpuStatus != null)
-                            stream.write(ms_, DpuStatus.Data, true);
+                            stream.write(ms, DpuStatus.Data, true);
                         // A zero or negative TTL is not written and reads back as zero.
                         if (TTL.Ticks > 0)
-                            stream.writePacked(ms_, (ulong)TTL.Ticks);
+                            stream.writePacked(ms, (ulong)TTL.Ticks);
 
                         // Parameters are written last, after all mask-driven fields, so the reader
                         // can stop early when bit 16 is clear.
                         if (Parameters.Any())
                         {
                             // Write parameters map
-                            stream.writePacked(ms_, (ulong)Parameters.Count);
+                            stream.writePacked(ms, (ulong)Parameters.Count);
 
-                            foreach (Parameter prm_ in Parameters.Values)
+                            foreach (Parameter prm in Parameters.Values)
                             {
                                 // The type key precedes each value because the reader needs it to
                                 // create the right parameter class before reading its body.
-                                stream.writePacked(ms_, (ulong)prm_.Type);
+                                stream.writePacked(ms, (ulong)prm.Type);
                                 // The writer wraps the same MemoryStream, so parameter bytes land
-                                // in order with the packed fields written straight to ms_.
-                                prm_.write(writer_);
+                                // in order with the packed fields written straight to ms.
+                                prm.write(writer);
                             }
                         }
 
-                        res_ = ms_.ToArray();
+                        res = ms.ToArray();
 
                         // Output goes only to debug listeners; DpuStatus, TTL and IsGenerated are
                         // not listed, though they are in the bytes.
@@ -222,7 +222,7 @@ namespace rallavio.aip
                             System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): Version      = {_ncVersion}");
                             System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): Type         = {Type}");
                             System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): TimeReceived = {TimeReceived}");
-                            System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): Mask         = {ulMask_:X}");
+                            System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): Mask         = {ulMask:X}");
                             System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): DeviceID     = {DeviceID}");
                             System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): PartitionNo  = {PartitionNo}");
                             System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): ObjectID     = {ObjectID}");
@@ -230,75 +230,75 @@ namespace rallavio.aip
                             System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): DelayedUntil = {DelayedUntil}");
                             System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): FilterID     = {FilterID}");
 
-                            foreach (Parameter prm_ in Parameters.Values)
+                            foreach (Parameter prm in Parameters.Values)
                             {
-                                System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): Parameter[{prm_.Type}] = {prm_}");
+                                System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): Parameter[{prm.Type}] = {prm}");
                             }
 
-                            System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): Data         = {BitConverter.ToString(res_)}");
+                            System.Diagnostics.Debug.WriteLine($"Signal({SignalID}): Data         = {BitConverter.ToString(res)}");
                         }
 
-                        return res_;
+                        return res;
                     }
                 }
             }
             set
             {
-                using (MemoryStream ms_ = new MemoryStream(value))
+                using (MemoryStream ms = new MemoryStream(value))
                 {
-                    using (BinaryReader reader_ = new BinaryReader(ms_))
+                    using (BinaryReader reader = new BinaryReader(ms))
                     {
                         // Older or equal versions are accepted; only a version newer than this
                         // class knows is rejected.
-                        int nVersion_ = (int)stream.readPacked(ms_);
-                        if (nVersion_ > _ncVersion)
-                            throw new VersionException(nVersion_, _ncVersion, null);
+                        int nVersion = (int)stream.readPacked(ms);
+                        if (nVersion > _ncVersion)
+                            throw new VersionException(nVersion, _ncVersion, null);
 
-                        SignalID = (long)stream.readPacked(ms_);
-                        Type = (SignalType)stream.readPacked(ms_);
-                        TimeReceived = stream.readDateTime(ms_);
-                        ulong ulMask_ = stream.readPacked(ms_);
+                        SignalID = (long)stream.readPacked(ms);
+                        Type = (SignalType)stream.readPacked(ms);
+                        TimeReceived = stream.readDateTime(ms);
+                        ulong ulMask = stream.readPacked(ms);
                         // Reads must run in the writer's field order, not mask bit order;
                         // DelayedUntil (64) comes before FilterID (128) but after ZoneNo (8).
-                        DeviceID = (ulMask_ & 1) == 0 ? null : new int?((int)stream.readPacked(ms_));
-                        PartitionNo = (ulMask_ & 2) == 0 ? null : new int?((int)stream.readPacked(ms_));
-                        ObjectID = (ulMask_ & 4) == 0 ? null : new int?((int)stream.readPacked(ms_));
-                        ZoneNo = (ulMask_ & 8) == 0 ? null : new int?((int)stream.readPacked(ms_));
-                        DelayedUntil = (ulMask_ & 64) == 0 ? null : new DateTime?(stream.readDateTime(ms_));
-                        FilterID = (ulMask_ & 128) == 0 ? null : new long?((long)stream.readPacked(ms_));
+                        DeviceID = (ulMask & 1) == 0 ? null : new int?((int)stream.readPacked(ms));
+                        PartitionNo = (ulMask & 2) == 0 ? null : new int?((int)stream.readPacked(ms));
+                        ObjectID = (ulMask & 4) == 0 ? null : new int?((int)stream.readPacked(ms));
+                        ZoneNo = (ulMask & 8) == 0 ? null : new int?((int)stream.readPacked(ms));
+                        DelayedUntil = (ulMask & 64) == 0 ? null : new DateTime?(stream.readDateTime(ms));
+                        FilterID = (ulMask & 128) == 0 ? null : new long?((long)stream.readPacked(ms));
                         // Status bytes are taken as written with the length prefix passed to
                         // stream.write.
-                        DpuStatus = (ulMask_ & 256) == 0 ? null : new SignalStatus() { Data = stream.readBytes(ms_, 0) };
-                        TTL = new TimeSpan((ulMask_ & 512) != 0 ? (long)stream.readPacked(ms_) : 0);
-                        IsGenerated = ((ulMask_ & 1024) != 0);
+                        DpuStatus = (ulMask & 256) == 0 ? null : new SignalStatus() { Data = stream.readBytes(ms, 0) };
+                        TTL = new TimeSpan((ulMask & 512) != 0 ? (long)stream.readPacked(ms) : 0);
+                        IsGenerated = ((ulMask & 1024) != 0);
 
                         // Read parameters
-                        if ((ulMask_ & 16) != 0)
+                        if ((ulMask & 16) != 0)
                         {
                             // Existing entries are not cleared first, so reading into a used
                             // instance merges with its earlier parameters.
-                            int ncEntries_ = (int)stream.readPacked(ms_);
+                            int ncEntries = (int)stream.readPacked(ms);
 
-                            for (int nEntry_ = 0; nEntry_ < ncEntries_; ++nEntry_)
+                            for (int nEntry = 0; nEntry < ncEntries; ++nEntry)
                             {
-                                ParameterType typParameter_ = (ParameterType)stream.readPacked(ms_);
-                                Parameter prmParameter_ = Parameter.createInstance(typParameter_);
+                                ParameterType typParameter = (ParameterType)stream.readPacked(ms);
+                                Parameter prmParameter = Parameter.createInstance(typParameter);
 
                                 // A body carries no length, so an unknown type ends the list: the
                                 // bodies after it cannot be found.
-                                if (prmParameter_ == null)
+                                if (prmParameter == null)
                                     break;
 
-                                prmParameter_.read(reader_);
+                                prmParameter.read(reader);
 
                                 // A duplicate type in the stream leaves only the last value.
-                                Parameters[typParameter_] = prmParameter_;
+                                Parameters[typParameter] = prmParameter;
                             }
                         }
 
                         // Set after parameters but taken from the same mask, so its position here
                         // does not affect the stream.
-                        IsFilteredByTTL = ((ulMask_ & 32) != 0);
+                        IsFilteredByTTL = ((ulMask & 32) != 0);
                     }
                 }
             }
