@@ -260,7 +260,7 @@ namespace rallavio {
     /// <param name="stream_">поток данных</param>
     /// <returns>считанное булево значение</returns>
     public static bool readBoolean(this Stream stream_) {
-      return stream_.ReadByte() == 0 ? false : true;
+      return stream_.ReadByte() != 0;
     }
 
     /// <summary>

@@ -428,7 +428,7 @@ namespace rallavio.utils
 					// On the first attempt and after a backup attempt the main address is used;
 					// the backup address only when the last attempt went to main and a backup is
 					// set up, so a failed connect tries the other address next.
-					if ( _bIsBackup == true || AddrBackup == null || PortBackup == 0 )
+					if ( _bIsBackup || AddrBackup == null || PortBackup == 0 )
 					{
 						addrConnectTo = Addr;
 						nPortConnectTo = Port;
