@@ -57,7 +57,7 @@ namespace rallavio.aip {
 
             // A null Value or an unmapped type writes only the code byte, and read then leaves
             // Value null.
-            if ((byte)eType == (byte)DataType.Unsupported) return;
+            if (eType == DataType.Unsupported) return;
 
             // Each case must stay paired with the matching case in read, since the reader picks
             // the decoder from the code byte alone.
