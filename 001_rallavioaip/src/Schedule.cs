@@ -104,10 +104,10 @@ namespace rallavio.aip
 
                     if (Mode == RepeatMode.EveryMonth || strict)
                     {
-                        int nDaysInMou = DateTime.DaysInMonth(dtNow_.Year, dtNow_.Month);
+                        int nDaysInMonth = DateTime.DaysInMonth(dtNow_.Year, dtNow_.Month);
                         // The scheduled day is clamped to the length of the current month, so day
                         // 31 in a 30-day month becomes the 30th.
-                        result = new DateTime(dtNow_.Year, dtNow_.Month, Math.Min(Time.Day, nDaysInMou)).Add(Time.TimeOfDay);
+                        result = new DateTime(dtNow_.Year, dtNow_.Month, Math.Min(Time.Day, nDaysInMonth)).Add(Time.TimeOfDay);
                         // A strict schedule also moves on from a date clamped to a short month.
                         if (result < dtNow_ || (strict && result.Value.Day != Time.Day))
                         {
@@ -120,8 +120,8 @@ namespace rallavio.aip
                                 // Mar is corrected to 31 Mar.
                                 if (result.Value.Day != Time.Day) //случай, если день расписания больше количества дней в месяце
                                 {
-                                    nDaysInMou = DateTime.DaysInMonth(result.Value.Year, result.Value.Month);
-                                    result = new DateTime(result.Value.Year, result.Value.Month, Math.Min(Time.Day, nDaysInMou)).Add(Time.TimeOfDay);
+                                    nDaysInMonth = DateTime.DaysInMonth(result.Value.Year, result.Value.Month);
+                                    result = new DateTime(result.Value.Year, result.Value.Month, Math.Min(Time.Day, nDaysInMonth)).Add(Time.TimeOfDay);
                                 }
                             } while (strict && result.Value.Day != Time.Day);
                         }
