@@ -43,24 +43,24 @@ namespace rallavio.alu
         get 
           { 
             // ToByteArray returns a copy, so clearing bytes here leaves the stored ID untouched.
-            var vIDBytes = ID.GUID.ToByteArray();
+            var arbtID = ID.GUID.ToByteArray();
             for ( int i = 0; i < 4; i++ )
-              vIDBytes[i] = 0;              
+              arbtID[i] = 0;              
             
-            return new Guid( vIDBytes );
+            return new Guid( arbtID );
           }
         // Keeps the unit's first 4 bytes and takes bytes 4..15 from the value, so the unit part
         // survives an instance change.
         set
           {            
-            var vIDBytes = ID.GUID.ToByteArray();
-            var vIIDBytes = value.ToByteArray();
+            var arbtID = ID.GUID.ToByteArray();
+            var arbtInstanceID = value.ToByteArray();
             for ( int i = 4; i < 16; i++ )
-              vIDBytes[i] = vIIDBytes[i];
+              arbtID[i] = arbtInstanceID[i];
               
             // Assigned back because the Guid bytes were copied; editing the array alone would not
             // change ID.
-            ID.GUID = new Guid( vIDBytes );
+            ID.GUID = new Guid( arbtID );
           }        
       }
           
@@ -81,15 +81,15 @@ namespace rallavio.alu
     
     public Task log( string sFormat_, params object[] arParams_ )
       {
-        var vLog = Log;
+        var logger = Log;
         // A null logger, possible after the setter, yields a completed task instead of throwing.
-        return ( vLog == null ) ? Task.FromResult( 0 ) : vLog.log( sFormat_, arParams_ );
+        return ( logger == null ) ? Task.FromResult( 0 ) : logger.log( sFormat_, arParams_ );
       }
     
     public Task log( Exception exc_, string sPrefix_ = null )
       {
-        var vLog = Log;
-        return ( vLog == null ) ? Task.FromResult( 0 ) : vLog.log( exc_, sPrefix_ );
+        var logger = Log;
+        return ( logger == null ) ? Task.FromResult( 0 ) : logger.log( exc_, sPrefix_ );
       }      
     
     #endregion
