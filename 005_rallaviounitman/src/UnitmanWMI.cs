@@ -222,12 +222,10 @@ namespace rallavio.unitman
             public bool Equals(AddressLink l_, AddressLink r_)
             {
                 // Links count as equal on priority and both GUIDs; the address is ignored.
-                bool bRes =
+                return
                     l_.Priority == r_.Priority &&
                     l_.Source.GUID == r_.Source.GUID &&
                     l_.Target.GUID == r_.Target.GUID;
-
-                return bRes;
             }
 
             public int GetHashCode(AddressLink lnk_)

@@ -55,8 +55,8 @@ namespace rallavio.unitman
         /// <summary>
         /// parametrized constructor
         /// </summary>
-        public ParameterUnitAttribute(ParameterUnits sUnit_)
-        { this.Unit = sUnit_; }
+        public ParameterUnitAttribute(ParameterUnits unit_)
+        { this.Unit = unit_; }
 
         public ParameterUnitAttribute() { }
 
