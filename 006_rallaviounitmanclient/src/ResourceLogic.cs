@@ -28,10 +28,10 @@ namespace rallavio.unitman.client
         IEnumerable<Resource> _resourcesMonitoring;
 
         /// <summary>
-        /// The 60 * 1000 ms window makes the sampler keep at most 60 one-second CPU readings per
-        /// queue, so the reported loads are one-minute averages.
+        /// The Program.MonitoringDelay window (60 s) makes the sampler keep at most 60 one-second CPU
+        /// readings per queue, so the reported loads are one-minute averages.
         /// </summary>
-        readonly ResourceManager _resourceManager = new ResourceManager(60 * 1000, _token);
+        readonly ResourceManager _resourceManager = new ResourceManager(Program.MonitoringDelay, _token);
         public ResourceLogic() : base(false, true)
         {
             // The server's resource request is marshalled onto this logic's thread instead of
@@ -112,16 +112,16 @@ namespace rallavio.unitman.client
                     Program.Log("отправка динамических ресурсов");
                     Program.Unit.SendServer(UnitmanMessages.sendResources, dtoResources);
                 }
-                catch (Exception exc_)
+                catch (Exception exc)
                 {
-                    Program.CatchException(exc_);
+                    Program.CatchException(exc);
                 }
 
             }
             // The reschedule sits outside the try, so a failed send does not stop the loop.
             // Cancelling the token ends the chain, whether it is waiting in the delay or in the
             // continuation.
-            var t = Task.Delay(60 * 1000, _token.Token).ContinueWith(x => signal(Monitoring), _token.Token);
+            var t = Task.Delay(Program.MonitoringDelay, _token.Token).ContinueWith(x => signal(Monitoring), _token.Token);
         }
 
         /// <summary>
@@ -148,9 +148,9 @@ namespace rallavio.unitman.client
                 Program.Unit.Apid = rallavio.ext.hash(resources.SelectMany(r => _resourceManager.GetResourceInfo(r)).Aggregate("", (seq, next) => seq += next == null ? "" : $"{next.Parameters[0].Value}"));
                 Program.Unit.Connect();
             }
-            catch (Exception exc_)
+            catch (Exception exc)
             {
-                Program.CatchException(exc_);
+                Program.CatchException(exc);
             }
 
         }
@@ -160,13 +160,11 @@ namespace rallavio.unitman.client
         /// </summary>
         Resource SingleParameterResource(Resources resName, ResourceParameters parName)
         {
-            Resource r = new Resource(new ResourceParameter[]
+            return new Resource(new ResourceParameter[]
             {
                 new ResourceParameter() { Name = parName },
             })
             { Name = resName };
-
-            return r;
         }
     }
 
@@ -510,9 +508,9 @@ namespace rallavio.unitman.client
                             break;
                     }
                 }
-                catch (Exception exc_)
+                catch (Exception exc)
                 {
-                    Program.CatchException(exc_);
+                    Program.CatchException(exc);
                 }
             }
         }
@@ -593,9 +591,9 @@ namespace rallavio.unitman.client
 
                 }
             }
-            catch (Exception exc_)
+            catch (Exception exc)
             {
-                Program.CatchException(exc_);
+                Program.CatchException(exc);
             }
             return iter;
         }

@@ -14,7 +14,7 @@ namespace rallavio.unitman.client
         {
             InitializeComponent();
 
-            this.ServiceName = "UnitManClient";
+            this.ServiceName = Program.ServiceName;
         }
         protected override void OnStart(string[] args)
         {
@@ -28,9 +28,9 @@ namespace rallavio.unitman.client
                 Program.CreateLogics();
                 Program.Logics.ForEach(s => s.start());
             }
-            catch (Exception exc_)
+            catch (Exception exc)
             {
-                Program.CatchException(exc_).Wait();
+                Program.CatchException(exc).Wait();
                 // After any start-up failure the program is restarted; the service is not left
                 // half started.
                 Program.Restart();
