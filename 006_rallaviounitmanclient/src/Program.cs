@@ -171,11 +171,11 @@ namespace rallavio.unitman.client
 				if (Environment.UserInteractive)
 				{
 					FinishApplication();
-					var cmd_line = Environment.GetCommandLineArgs();
+					var arsCmdLine = Environment.GetCommandLineArgs();
 					// Relaunches with "--debug" when a debugger is attached so the new process
 					// asks for one again; otherwise passes on only the first original argument.
-					var debug = Debugger.IsAttached ? "--debug" : cmd_line.Length > 1 ? cmd_line[1] : null;
-					Process.Start(cmd_line[0], debug);
+					var debug = Debugger.IsAttached ? "--debug" : arsCmdLine.Length > 1 ? arsCmdLine[1] : null;
+					Process.Start(arsCmdLine[0], debug);
 					Environment.Exit(0);
 				}
 				else

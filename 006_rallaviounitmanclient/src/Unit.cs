@@ -29,7 +29,7 @@ namespace rallavio.unitman.client
     private bool _bLost;
 
     public event Action<IEnumerable<UnitInfo>> WhenUnitsAssigned;
-    public event Action<IEnumerable<UnitInfo>> WhenUnitFilesRecieved;
+    public event Action<IEnumerable<UnitInfo>> WhenUnitFilesReceived;
     public event Action WhenServerNotFound;
     public event Action<ResultResponse> WhenDynamicUnitResponse;
     public event Action<IEnumerable<Resource>> WhenResourcesRequested;
@@ -139,7 +139,7 @@ namespace rallavio.unitman.client
                 WhenUnitsAssigned?.Invoke((IEnumerable<UnitInfo>)toClient.Content);
                 break;
               case UnitmanMessages.Files:
-                WhenUnitFilesRecieved?.Invoke((IEnumerable<UnitInfo>)toClient.Content);
+                WhenUnitFilesReceived?.Invoke((IEnumerable<UnitInfo>)toClient.Content);
                 break;
               case UnitmanMessages.Resources:
                 WhenResourcesRequested?.Invoke((IEnumerable<Resource>)toClient.Content);

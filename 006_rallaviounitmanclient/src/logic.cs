@@ -40,7 +40,7 @@ namespace rallavio.unitman.client
     {
       // Подписка на события юнита
       Program.Unit.WhenUnitsAssigned += r => signal<IEnumerable<UnitInfo>>(UnitsAssigned, r);
-      Program.Unit.WhenUnitFilesRecieved += r => signal<IEnumerable<UnitInfo>>(FilesRecieved, r);
+      Program.Unit.WhenUnitFilesReceived += r => signal<IEnumerable<UnitInfo>>(FilesReceived, r);
       Program.Unit.WhenServerNotFound += () => signal(LoadFromConf);
       Program.Unit.WhenDynamicUnitResponse += m => signal<ResultResponse>(DynamicUnitResponse, m);
 
@@ -207,7 +207,7 @@ namespace rallavio.unitman.client
         UnitsInfo.Remove(ui);
       }
 
-      List<Int32> NeedFiles = new List<Int32>();
+      List<Int32> needFiles = new List<Int32>();
       foreach (var unitInfo in unitInfos_.sortUnits())
       {
         try
@@ -257,10 +257,10 @@ namespace rallavio.unitman.client
               {
                 needRestart = true;
 
-                if (!NeedFiles.Contains(file.Id))
+                if (!needFiles.Contains(file.Id))
                 {
                   Program.Log("файл {0} будет запрошен", file.Name);
-                  NeedFiles.Add(file.Id);
+                  needFiles.Add(file.Id);
                 }
               }
             }
@@ -275,7 +275,7 @@ namespace rallavio.unitman.client
           // Перезапуск модулей после перезагрузки файлов
           if (!needRestart)
           {
-            // Units that need new files are not started here. FilesRecieved starts them once the
+            // Units that need new files are not started here. FilesReceived starts them once the
             // files arrive.
             CheckUnitState(unitInfo);
           }
@@ -306,12 +306,12 @@ namespace rallavio.unitman.client
       else
         Program.Unit.SendServer(UnitmanMessages.UnitsState, UnitsInfo);
 
-      if (NeedFiles.Count > 0)
-        Program.Unit.SendServer(UnitmanMessages.NeedFiles, NeedFiles);
+      if (needFiles.Count > 0)
+        Program.Unit.SendServer(UnitmanMessages.NeedFiles, needFiles);
     }
 
     // Получены файлы
-    private void FilesRecieved(IEnumerable<UnitInfo> unitInfos_)
+    private void FilesReceived(IEnumerable<UnitInfo> unitInfos_)
     {
       Program.LogMethod();
 
@@ -352,21 +352,21 @@ namespace rallavio.unitman.client
                 // A file that cannot be written is usually locked by a loaded assembly. It is
                 // renamed with a growing run of "~" so the new copy can take its place, and the
                 // renamed files are deleted at the next start.
-                var expiredSuffux = "~~~";
+                var expiredSuffix = "~~~";
 
                 while (true)
                 {
                   try
                   {
-                    File.Move(unitFilePath, unitFilePath + expiredSuffux);
+                    File.Move(unitFilePath, unitFilePath + expiredSuffix);
                     break;
                   }
                   catch
                   {
-                    expiredSuffux += "~";
+                    expiredSuffix += "~";
                     // The loop gives up once the path would pass 247 characters and rethrows the
                     // last move error, so it cannot run forever.
-                    if ((unitFilePath + expiredSuffux).Length > 247)
+                    if ((unitFilePath + expiredSuffix).Length > 247)
                       throw;
                   }
                 }
@@ -438,10 +438,9 @@ namespace rallavio.unitman.client
             }
             else  //Если юнит не клиент:
             {
-              var fileInfo = unitInfo_.Files.First(f => f.Id == unitInfo_.UnitFileId);
-              moduleName = fileInfo.Name;
+              moduleName = unitFile.Name;
 
-              var assemblyPath = GetUnitFilePath(GetUnitFolders(unitInfo_.AssemblyType).First(), fileInfo.Name);
+              var assemblyPath = GetUnitFilePath(GetUnitFolders(unitInfo_.AssemblyType).First(), unitFile.Name);
               // The assembly is first examined without running code, to read the attribute that
               // names the unit type. Arguments are compared by full name because reflection-only
               // types cannot be cast to the loaded attribute type.
@@ -459,8 +458,7 @@ namespace rallavio.unitman.client
               // matches the unit's Type is used.
               if (unit == null)
               {
-                var assemblyPath1 = GetUnitFilePath(GetUnitFolders(unitInfo_.AssemblyType).First(), fileInfo.Name);
-                var asm = Assembly.LoadFrom(assemblyPath1);
+                var asm = Assembly.LoadFrom(assemblyPath);
                 var type = asm.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<LogicUnitInformationAttribute>() != null && t.GetCustomAttribute<LogicUnitInformationAttribute>().Type == unitInfo_.Type);
                 if (type != null)
                     unit = Activator.CreateInstance(type) as LogicUnit;
@@ -627,7 +625,7 @@ namespace rallavio.unitman.client
       Program.LogMethod();
 
       var resp = new SimpleMessage(msg_);
-      resp.Target = new UnitID { Class = InfoClass.Unitman, Type = 4 };
+      resp.Target = Unit.ServerID;
 
       // The reply goes at once on failure, on a missing or wrong id, or when the unit is already
       // running. Otherwise it waits in AwaitingDynamicUnits, where it replaces a reply already
