@@ -71,7 +71,6 @@ namespace rallavio.aip
 				{
 							   rallavio.stream.writePacked(ms, _ncVersion);
 					
-					int NeedFlagsByteLength = 8;
 					// A null, empty or whitespace-only Remark sets no bit, so it is not sent and
 					// reads back as null.
 					Flags flags = (FilterID.HasValue ? Flags.FilterID : 0) |
@@ -84,7 +83,6 @@ namespace rallavio.aip
 						(TTL.HasValue ? Flags.TTL : 0) |
 						(CaseID.HasValue ? Flags.CaseID : 0);
 
-					if (flags.HasFlag(Flags.CaseID)) NeedFlagsByteLength++;
 					
 					// Options occupies bits 9 and up. For example, Options = 3 adds 3 << 9 = 1536
 					// to the presence bits.
