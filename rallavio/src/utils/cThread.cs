@@ -130,6 +130,9 @@ namespace rallavio.utils
           // already signalled and the wait ends at once.
           signal( Command.Stop ); // плюем в поток
           _evtQuit.WaitOne(); // дожидаемся его завершения
+          // Quit is set just before the worker ends; a start right after stop must find it ended.
+          if ( Thread.IsAlive )
+            Thread.Join();
         } );
     }
 
