@@ -161,7 +161,9 @@ namespace rallavio.utils
         {
             get
             {
-                return _thread.IsAlive;
+                // A worker that has completed its run may still be leaving its thread; it no longer
+                // counts, so a start right after stop runs a new one.
+                return _thread.IsAlive && !_taskCompleted.Task.IsCompleted;
             }
         }
 
